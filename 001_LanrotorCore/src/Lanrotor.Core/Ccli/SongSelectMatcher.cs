@@ -1,0 +1,3 @@
+namespace Lanrotor.Core.Ccli;
+
+public enum MatchConfidence { ByCcli, Exact, High, Low }

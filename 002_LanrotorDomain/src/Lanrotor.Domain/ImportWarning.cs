@@ -1,0 +1,20 @@
+namespace Lanrotor.Domain;
+
+public enum WarningKind
+{
+    MissingTitle, TitleFromFilename, EncodingFallback, EmptyBody, UnknownBlockMarker, LongBlock, NoBlocks,
+}
+
+public sealed class ImportWarning
+{
+    public WarningKind Kind { get; init; }
+    public string Message { get; init; } = string.Empty;
+
+    public ImportWarning(WarningKind kind, string message)
+    {
+        Kind = kind;
+        Message = message;
+    }
+
+    public override string ToString() => $"[{Kind}] {Message}";
+}
