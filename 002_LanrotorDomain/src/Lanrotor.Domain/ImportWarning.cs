@@ -2,7 +2,7 @@ namespace Lanrotor.Domain;
 
 public enum WarningKind
 {
-    MissingTitle, TitleFromFilename, EncodingFallback, EmptyBody, UnknownBlockMarker, LongBlock, NoBlocks,
+    MissingTitle, TitleFromFilename, EncodingFallback, EmptyBody, UnknownBlockMarker, LongBlock, NoBlocks, MissingMetadata,
 }
 
 public sealed class ImportWarning

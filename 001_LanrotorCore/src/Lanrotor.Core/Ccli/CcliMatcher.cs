@@ -82,7 +82,7 @@ public sealed class CcliMatcher
                     (NormText(s.Author).Contains(srcAuthor) || srcAuthor.Contains(NormText(s.Author))));
                 if (byAuthor != null) return (byAuthor, MatchConfidence.Exact);
             }
-            return (titled[0], titled.Count == 1 ? MatchConfidence.Exact : MatchConfidence.Ambiguous);
+            return (titled[0], titled.Count == 1 ? MatchConfidence.Exact : MatchConfidence.Low);
         }
 
         // fuzzy: substring either way

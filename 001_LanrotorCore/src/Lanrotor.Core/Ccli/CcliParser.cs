@@ -45,7 +45,7 @@ public sealed class CcliParser
 
         if (groups.Count == 0)
         {
-            warnings.Add(new ImportWarning(WarningKind.CorruptSong, "Leere CCLI-Datei."));
+            warnings.Add(new ImportWarning(WarningKind.EmptyBody, "Leere CCLI-Datei."));
             song.Title = TitleFromFilename(sourceFile) ?? "(ohne Titel)";
             return new SngParseResult { Song = song, Warnings = warnings };
         }
@@ -104,7 +104,7 @@ public sealed class CcliParser
         }
 
         if (song.Blocks.Count == 0)
-            warnings.Add(new ImportWarning(WarningKind.CorruptSong, "Keine Textblöcke erkannt."));
+            warnings.Add(new ImportWarning(WarningKind.NoBlocks, "Keine Textblöcke erkannt."));
 
         return new SngParseResult { Song = song, Warnings = warnings };
     }

@@ -520,7 +520,7 @@ public sealed class CloudSyncService
         string dbId = _conn.Current!.DbId;
 
         // Lieder des Plans einzeln auf neuere Online-Fassungen prüfen.
-        foreach (var entry in plan.Entries.Where(x => x.Kind == PlanEntryKind.Song && x.SongId is not null))
+        foreach (var entry in plan.Entries.Where(x => x.SongId is not null))
         {
             ct.ThrowIfCancellationRequested();
             var local = await _repo.GetByIdAsync(entry.SongId!.Value, ct);

@@ -5,7 +5,7 @@ namespace Lanrotor.Core.Cloud;
 /// <summary>Pull-Ergebnis für einen Ablaufplan.</summary>
 public sealed record CloudPullResult(CloudPlanState State, string Message, long RemoteRevision = 0, CloudPlan? Remote = null)
 {
-    public bool Applied => State == CloudPlanState.Fetched && RemoteRevision > 0;
+    public bool Applied => State == CloudPlanState.Current && RemoteRevision > 0;
     public static CloudPullResult Offline() => new(CloudPlanState.Offline, "Offline – lokaler Stand wird verwendet.");
     public static CloudPullResult UpToDate() => new(CloudPlanState.Current, "");
 }

@@ -11,7 +11,7 @@ public sealed class SlideBuilder
             .OrderBy(b => b.Order)
             .ToList();
         var slides = new List<Slide> { new() {
-            Kind = SlideKind.Title,
+            Kind = SlideKind.Cover,
             Title = song.Title,
             SongNumberText = song.IsFromFeiernUndLoben && song.SongNumber.HasValue ? $"Nr. {song.SongNumber}" : null,
             Subtitle = SungVersesSummary(blocks),
@@ -34,14 +34,14 @@ public sealed class SlideBuilder
         var readingLabel = song.IsReading ? (song.IsResponsiveReading ? "Wechsellesung" : "Lesung") : null;
         foreach (var (blk, raw) in blockSlides)
         {
-            var isChorus = blk.Type == BlockType.Refrain;
+            var isChorus = blk.Type == BlockType.Chorus;
             for (int part = 0; part < raw.Count; part++)
             {
                 idx++;
                 var progress = total > 0 ? (double)idx / total : 1.0;
                 slides.Add(new Slide
                 {
-                    Kind = SlideKind.Lines,
+                    Kind = SlideKind.Content,
                     Lines = raw[part].Select(x => x.Primary).ToList(),
                     Secondary = raw[part].Select(x => x.Secondary).ToList(),
                     IsReading = song.IsReading,
@@ -79,7 +79,7 @@ public sealed class SlideBuilder
         {
             var text = ln.Text;
             if (text.Length == 0) continue;
-            if (bilingual && ln.Language == TextLanguage.EnglishSecondary)
+            if (bilingual && ln.Language == 2)
             {
                 if (showSecondary && logical.Count > 0 && logical[^1].Secondary == null)
                     logical[^1] = logical[^1] with { Secondary = text };
@@ -156,12 +156,12 @@ public sealed class SlideBuilder
 
     private static string VerseLabel(SongBlock b) => b.Type switch
     {
-        BlockType.Refrain => "Refr.",
+        BlockType.Chorus => "Refr.",
         BlockType.Bridge => "Br.",
         BlockType.PreBridge => "Pre-Br.",
         BlockType.PreChorus => "Pre-Refr.",
         BlockType.Intro => "Intro",
-        BlockType.Outro => "Schluss",
+        BlockType.Ending => "Schluss",
         BlockType.Part => "Teil",
         _ => b.Number.HasValue ? $"Str. {b.Number}" : "Str."
     };
