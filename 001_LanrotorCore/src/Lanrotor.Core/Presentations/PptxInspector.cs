@@ -75,7 +75,7 @@ public static class PptxInspector
         var list = new List<string>();
         foreach (var sldId in presentation.Descendants().Where(e => e.Name.LocalName == "sldId"))
         {
-            var rid = sldId.Attributes().FirstOrDefault(a => a.Name.LocalName == "id")?.Value;
+            var rid = sldId.Attributes().FirstOrDefault(a => a.Name.LocalName == "id" && a.Name.Namespace != XNamespace.None)?.Value;   // r:id, not the numeric id
             if (rid!=null && map.TryGetValue(rid, out var target))
                 list.Add(NormalizeTarget(target));
         }
