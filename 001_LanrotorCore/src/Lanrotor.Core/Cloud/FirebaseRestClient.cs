@@ -10,6 +10,8 @@ namespace Lanrotor.Core.Cloud;
 public sealed class FirebaseRestClient : ICloudClient
 {
     private const string BaseUrl = "https://songbook-sync.firebasedatabase.example";
+    // LANROTOR_CLOUD_URL (e.g. http://127.0.0.1:5098) points the client at a server on this machine.
+    private readonly string _baseUrl = Environment.GetEnvironmentVariable("LANROTOR_CLOUD_URL") is { Length: > 0 } url ? url : BaseUrl;
     private readonly HttpClient _http;
 
     public FirebaseRestClient(HttpClient? http = null)
@@ -18,8 +20,8 @@ public sealed class FirebaseRestClient : ICloudClient
     }
 
     // Build the URL as BaseUrl/<seg1>/<seg2>/<file>.json.
-    private static string Url(params string[] segments) =>
-        $"{BaseUrl.TrimEnd('/')}/{string.Join('/', segments)}.json";
+    private string Url(params string[] segments) =>
+        $"{_baseUrl.TrimEnd('/')}/{string.Join('/', segments)}.json";
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
 
     // Firebase RTDB keys cannot contain . $ # [ ] /;

@@ -8,7 +8,9 @@ namespace Lanrotor.Core.Cloud;
 /// object name is immutable (cache-friendly). Bucket fixed for this deployment.</summary>
 public sealed class FirebaseStorageClient : IStorageClient
 {
-    private static string Base => $"https://firebasestorage.googleapis.com/v0/b/songbook-sync.appspot.example/o";
+    // LANROTOR_CLOUD_URL (e.g. http://127.0.0.1:5098) points the client at a server on this machine.
+    private readonly string _host = Environment.GetEnvironmentVariable("LANROTOR_CLOUD_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://firebasestorage.googleapis.com";
+    private string Base => $"{_host}/v0/b/songbook-sync.appspot.example/o";
     private readonly HttpClient _http;
 
     public FirebaseStorageClient(HttpClient? http = null)
