@@ -556,12 +556,12 @@ namespace Lanrotor.App
         {
             var data = _pendingImport;
             if (data == null) return;
-            var mode = ModeReplace.IsChecked == true ? RestoreMode.ReplaceAll
-                     : ModeOverwrite.IsChecked == true ? RestoreMode.MergeOverwriteExisting
-                     : ModeMerge.IsChecked == true ? RestoreMode.CombineAddMissing
-                     : RestoreMode.SkipExisting;
+            var mode = ModeReplace.IsChecked == true ? RestoreMode.Replace
+                     : ModeOverwrite.IsChecked == true ? RestoreMode.Overwrite
+                     : ModeMerge.IsChecked == true ? RestoreMode.Merge
+                     : RestoreMode.Skip;
 
-            if (mode == RestoreMode.ReplaceAll)
+            if (mode == RestoreMode.Replace)
             {
                 var confirm = MessageBox.Show(
                     "Achtung: Dabei wird die gesamte Datenbank zuerst GELÖSCHT und komplett aus der Sicherung neu aufgebaut.\n\nFortfahren?",

@@ -22,7 +22,7 @@ public partial class CcliMatchWindow : Window
         _rows = [.. result.Proposals.Select(p => new ProposalRow
         {
             Proposal = p,
-            IsSelected = p.HasChange && p.Confidence is not MatchConfidence.Review,
+            IsSelected = p.HasChange && p.Confidence is not MatchConfidence.Low,
         })];
         foreach (var row in _rows)
             row.SelectionChanged += UpdateHint;
@@ -84,17 +84,17 @@ public partial class CcliMatchWindow : Window
 
         public string ConfLabel => Proposal.Confidence switch
         {
-            MatchConfidence.CcliNumber => "CCLI-Nr.",
-            MatchConfidence.Title => "sicher",
-            MatchConfidence.Fingerprint => "Titel",
+            MatchConfidence.ByCcli => "CCLI-Nr.",
+            MatchConfidence.Exact => "sicher",
+            MatchConfidence.High => "Titel",
             _ => "prüfen",
         };
 
         public Brush ConfBrush => Proposal.Confidence switch
         {
-            MatchConfidence.CcliNumber => new SolidColorBrush(Color.FromRgb(0x8A, 0xA0, 0xA8)),
-            MatchConfidence.Title => new SolidColorBrush(Color.FromRgb(0x15, 0x9C, 0x8B)),
-            MatchConfidence.Fingerprint => new SolidColorBrush(Color.FromRgb(0x15, 0x9C, 0x8B)),
+            MatchConfidence.ByCcli => new SolidColorBrush(Color.FromRgb(0x8A, 0xA0, 0xA8)),
+            MatchConfidence.Exact => new SolidColorBrush(Color.FromRgb(0x15, 0x9C, 0x8B)),
+            MatchConfidence.High => new SolidColorBrush(Color.FromRgb(0x15, 0x9C, 0x8B)),
             _ => new SolidColorBrush(Color.FromRgb(0xD9, 0xA4, 0x41)),
         };
 

@@ -153,7 +153,7 @@ public partial class BeamerSettingsWindow : Window
     private void RefreshControlsFromProfile()
     {
         BgColorBox.Text = _profile.BackgroundColor;
-        BgColorRadio.IsChecked = _profile.BackgroundMode == BackgroundMode.SolidColor;
+        BgColorRadio.IsChecked = _profile.BackgroundMode == BackgroundMode.Color;
         BgImageRadio.IsChecked = _profile.BackgroundMode == BackgroundMode.Image;
         BgBlackRadio.IsChecked = _profile.BackgroundMode == BackgroundMode.Black;
         VPosSlider.Value = _profile.VerticalPositionPercent;
@@ -391,7 +391,7 @@ public partial class BeamerSettingsWindow : Window
         _profile.BackgroundColor = BgColorBox.Text.Trim();
         _profile.BackgroundMode = BgImageRadio.IsChecked == true
             ? BackgroundMode.Image
-            : BgBlackRadio.IsChecked == true ? BackgroundMode.Black : BackgroundMode.SolidColor;
+            : BgBlackRadio.IsChecked == true ? BackgroundMode.Black : BackgroundMode.Color;
         StartRequested = true;
         DialogResult = true;
         Close();

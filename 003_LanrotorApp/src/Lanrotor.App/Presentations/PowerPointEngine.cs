@@ -10,7 +10,7 @@ namespace Lanrotor.App.Presentations;
 /// </summary>
 public sealed class PowerPointEngine : IPresentationEngine
 {
-    public PresentationEngineKind Kind => PresentationEngineKind.PowerPointCom;
+    public PresentationEngineKind Kind => PresentationEngineKind.PowerPoint;
 
     /// <summary>Ist PowerPoint auf diesem Rechner registriert (COM-ProgID vorhanden)?</summary>
     public static bool IsInstalled => Type.GetTypeFromProgID("PowerPoint.Application") is not null;

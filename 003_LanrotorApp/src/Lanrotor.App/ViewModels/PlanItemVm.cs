@@ -149,8 +149,8 @@ public sealed class PlanItemVm : ViewModelBase
     BlockType.PreBridge => "Pre-Bridge",
     BlockType.PreChorus => "Pre-Refrain",
     BlockType.Intro => "Intro",
-    BlockType.End => "Schluss",
-    BlockType.Other => "Teil",
+    BlockType.Ending => "Schluss",
+    BlockType.Part => "Teil",
     _ => b.Number is { } n ? $"Strophe {n}" : "Strophe"
   };
 }

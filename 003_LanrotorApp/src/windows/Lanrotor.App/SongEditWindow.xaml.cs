@@ -50,7 +50,7 @@ public partial class SongEditWindow : Window
             CcliBox.Text = win.ResultNumber;
     }
 
-    private void AddBlock(object sender, RoutedEventArgs e) => Blocks.Add(new BlockRow { Type = BlockType.Strophe });
+    private void AddBlock(object sender, RoutedEventArgs e) => Blocks.Add(new BlockRow { Type = BlockType.Verse });
     private void DeleteBlock(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.Tag is BlockRow r) Blocks.Remove(r);
@@ -116,9 +116,9 @@ public partial class SongEditWindow : Window
 
     private static string LabelFor(BlockType type, int? number) => type switch
     {
-        BlockType.Strophe => number is { } n ? $"Strophe {n}" : "Strophe",
-        BlockType.Refrain => "Refrain",
-        BlockType.PreRefrain => "Pre-Refrain",
+        BlockType.Verse => number is { } n ? $"Strophe {n}" : "Strophe",
+        BlockType.Chorus => "Refrain",
+        BlockType.PreChorus => "Pre-Refrain",
         BlockType.Bridge => "Bridge",
         BlockType.PreBridge => "Pre-Bridge",
         BlockType.Intro => "Intro",
@@ -129,9 +129,9 @@ public partial class SongEditWindow : Window
 
     public IReadOnlyList<BlockTypeOption> BlockTypeOptions { get; } = new List<BlockTypeOption>
     {
-        new(BlockType.Strophe, "Strophe"),
-        new(BlockType.Refrain, "Refrain"),
-        new(BlockType.PreRefrain, "Pre-Refrain"),
+        new(BlockType.Verse, "Strophe"),
+        new(BlockType.Chorus, "Refrain"),
+        new(BlockType.PreChorus, "Pre-Refrain"),
         new(BlockType.Bridge, "Bridge"),
         new(BlockType.PreBridge, "Pre-Bridge"),
         new(BlockType.Intro, "Intro"),

@@ -425,7 +425,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         w.ShowDialog();
         switch (w.Choice)
         {
-            case ConflictChoice.UseServer:
+            case ConflictChoice.TakeCloud:
                 if (await Sync.ApplyRemotePlanAsync(pull.Remote))
                 {
                     Status = $"Cloud-Version übernommen · Revision {pull.RemoteRevision}";
@@ -433,7 +433,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
                 }
                 else Status = "Die Cloud-Version konnte nicht übernommen werden.";
                 break;
-            case ConflictChoice.UseCopy:
+            case ConflictChoice.CloudAsCopy:
                 var copy = await Sync.ApplyRemotePlanAsCopyAsync(pull.Remote);
                 Status = copy != null ? "Cloud-Version als Kopie angelegt: " + copy.Name
                                       : "Die Kopie konnte nicht angelegt werden.";
@@ -1461,7 +1461,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
     private void EditCurrentSlide()
     {
         var slide = SelectedSlide;
-        if (slide == null || slide.Kind != SlideKind.Lyric || slide.BlockOrder < 0) return;
+        if (slide == null || slide.Kind != SlideKind.Content || slide.BlockOrder < 0) return;
         var song = _currentPlanItem?.Song ?? SelectedSong;
         var block = song?.Blocks.FirstOrDefault(b => b.Order == slide.BlockOrder);
         if (song == null || block == null) return;
@@ -1714,7 +1714,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
                 });
             }
             if (Slides.Count == 0)
-                Slides.Add(new Slide { Kind = SlideKind.Title, Title = pres.Title,
+                Slides.Add(new Slide { Kind = SlideKind.Cover, Title = pres.Title,
                     Subtitle = "Präsentation nicht im lokalen Cache – bitte erneut importieren." });
             if (_beamer.IsLive)
                 _beamer.SetSong(Slides);     // Header-Logo wird vom Controller aus dem Profil gesetzt

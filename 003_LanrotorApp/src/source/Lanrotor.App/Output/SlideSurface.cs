@@ -196,7 +196,7 @@ public sealed class SlideSurface : Border
         // Reading and image slides take the real monitor size; all others the
         // profile's content size.
         double rw, rh;
-        if ((slide.Kind == SlideKind.Reading && slide.IsReading) || slide.Kind == SlideKind.Image)
+        if ((slide.Kind == SlideKind.Content && slide.IsReading) || slide.Kind == SlideKind.Image)
         {
             rw = MonitorWidth > 0 ? MonitorWidth : (p.ContentWidth > 0 ? p.ContentWidth : 1920);
             rh = MonitorHeight > 0 ? MonitorHeight : rw * 9.0 / 16.0;
@@ -286,7 +286,7 @@ public sealed class SlideSurface : Border
 
         // Reading progress bar on white-stage templates, on the side opposite
         // the badge; chorus slides show a full gold fill.
-        if (whiteStage && slide.Kind == SlideKind.Reading)
+        if (whiteStage && slide.Kind == SlideKind.Content)
         {
             bool barLeft = !leftBadge;
             double barW = Math.Max(4.0, rw * 0.007);
@@ -324,7 +324,7 @@ public sealed class SlideSurface : Border
         // ----- Title slide (cover) ---------------------------------------
         // Number badge, bold title with accent underline, a subtitle chip and
         // a bottom copyright zone.
-        if (slide.Kind == SlideKind.Title)
+        if (slide.Kind == SlideKind.Cover)
         {
             _body.Visibility = Visibility.Collapsed;
             _pill.Visibility = Visibility.Collapsed;

@@ -30,7 +30,7 @@ public partial class PlanConflictWindow : Window
 
         TakeCloudButton.Click += (_, _) => Finish(ConflictChoice.TakeCloud);
         KeepLocalButton.Click += (_, _) => Finish(ConflictChoice.KeepLocal);
-        CopyButton.Click      += (_, _) => Finish(ConflictChoice.CopyLocal);
+        CopyButton.Click      += (_, _) => Finish(ConflictChoice.CloudAsCopy);
         CancelButton.Click    += (_, _) => Finish(ConflictChoice.Cancel);
     }
 
