@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -34,6 +35,7 @@ public partial class MassEditWindow : Window
         // Zeilen-Aktionen direkt im Experten-Dialog
         ImportSngButton.Click += async (_, _) => await RunImport(_onImportSng, ImportSngButton);
         ImportMissingButton.Click += async (_, _) => await RunImport(_onImportMissing, ImportMissingButton);
+        CcliMatchButton.Click += async (_, _) => await RunImport(MatchCcliFolderAsync, CcliMatchButton);
         CloseButton.Click += (_, _) => Close();
         Loaded += (_, _) => UpdateEnabled();
     }
@@ -43,6 +45,36 @@ public partial class MassEditWindow : Window
         if (action is null) return;
         btn.IsEnabled = false;
         try { await action(); } finally { btn.IsEnabled = true; }
+    }
+
+    /// <summary>CCLI-Textdateien eines Ordners den Liedern zuordnen; nach Prüfung CCLI-Nr./Copyright nachtragen.</summary>
+    private async Task MatchCcliFolderAsync()
+    {
+        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = "Ordner mit CCLI-Textdateien wählen" };
+        if (dlg.ShowDialog(this) != true) return;
+        var parser = new Core.Ccli.CcliParser();
+        var sources = new List<(Domain.Song?, string?)>();
+        foreach (var file in Directory.EnumerateFiles(dlg.FolderName, "*.txt"))
+        {
+            try { sources.Add((parser.ParseFile(file).Song, file)); }
+            catch (Exception) { sources.Add((null, file)); }
+        }
+        var review = new CcliMatchWindow(new Core.Ccli.CcliMatcher().Match(await _repo.GetAllAsync(), sources)) { Owner = this };
+        if (review.ShowDialog() != true) return;
+
+        int count = 0;
+        foreach (var p in review.Accepted)
+        {
+            bool changed = false;
+            if (review.ApplyCcli && p.NewCcli is { } ccli) { p.DbSong.CcliNumber = ccli; changed = true; }
+            if (review.ApplyCopyright && p.NewCopyright is { } copyright) { p.DbSong.Copyright = copyright; changed = true; }
+            if (!changed) continue;
+            await _repo.UpdateAsync(p.DbSong);
+            count++;
+        }
+        ResultText.Foreground = (System.Windows.Media.Brush)FindResource("AccentBrush");
+        ResultText.Text = $"✓ CCLI-Abgleich: {count} Lied(er) aktualisiert.";
+        await _onChanged();
     }
 
     private void UpdateEnabled()

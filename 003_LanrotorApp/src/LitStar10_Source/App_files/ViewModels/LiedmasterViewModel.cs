@@ -145,7 +145,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         ShowCommand = new RelayCommand(ShowOnBeamer);
         BlackCommand = new RelayCommand(() => _beamer.Black());
         CloseBeamerCommand = new RelayCommand(() => { _beamer.Close(); Status = "Beamer aus."; });
-        EditSlideCommand = new RelayCommand(() => EditSong(_currentPlanItem?.Song ?? SelectedSong));
+        EditSlideCommand = new RelayCommand(EditCurrentSlide);
         SavePlanCommand = new RelayCommand(async () => await SavePlanAsync());
         ExportPlanCommand = new RelayCommand(ExportPlan);
         ImportPlanCommand = new RelayCommand(async () => await ImportPlanAsync());
