@@ -56,6 +56,9 @@ namespace Lanrotor.App
             };
 
             var window = new MainWindow { DataContext = vm };
+            // Erst jetzt ist das Hauptfenster bekannt (ein Lizenzdialog davor darf das Programm nicht beenden).
+            MainWindow = window;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             window.Closed += (_, _) => vm.Shutdown();
             window.Show();
             _updateCoordinator = new AppUpdateCoordinator(_updateService, settings);
