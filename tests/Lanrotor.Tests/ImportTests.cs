@@ -141,6 +141,28 @@ public class ImportTests
     }
 
     [Fact]
+    public void SngEncoding_HonoursByteOrderMarksAndFallsBackTo1252()
+    {
+        Assert.Equal(("Größe", false), (SngEncoding.Decode([0xFF, 0xFE, .. Encoding.Unicode.GetBytes("Größe")], out var le), le));
+        Assert.Equal(("Größe", false), (SngEncoding.Decode([0xFE, 0xFF, .. Encoding.BigEndianUnicode.GetBytes("Größe")], out var be), be));
+        Assert.Equal(("Größe", false), (SngEncoding.Decode(Encoding.UTF8.GetBytes("Größe"), out var utf8), utf8));
+        Assert.Equal(("Größe", true), (SngEncoding.Decode([0x47, 0x72, 0xF6, 0xDF, 0x65], out var ansi), ansi));
+    }
+
+    [Theory]
+    [InlineData("Pre-Chorus:", true, BlockType.PreChorus, null, true, null)]
+    [InlineData("Strophe 3", true, BlockType.Verse, 3, true, null)]
+    [InlineData("Refrain", false, BlockType.Chorus, null, false, null)]      // einzige Zeile bleibt Text
+    [InlineData("2) Text der Strophe", true, BlockType.Verse, 2, false, "Text der Strophe")]
+    [InlineData("Refrain: Halleluja", true, BlockType.Chorus, null, false, "Halleluja")]
+    [InlineData("Herr, erbarme dich", true, BlockType.Verse, null, false, null)]
+    public void BlockClassifier_MarkersAndNumberedLines(string line, bool multi, BlockType type, int? number, bool drop, string? rewritten)
+    {
+        var r = BlockClassifier.Classify(line, multi);
+        Assert.Equal((type, number, drop, rewritten), (r.Type, r.Number, r.DropFirstLine, r.RewrittenFirstLine));
+    }
+
+    [Fact]
     public void LyricTextParser_SplitsSongBlocksAndReadingResponses()
     {
         var song = LyricTextParser.Parse("1. Erste Zeile\nzweite Zeile\n\nRefrain:\nKehrvers\n\n\nBridge\nBrücke", reading: false);
