@@ -62,10 +62,10 @@ public sealed class SngParser
         var rawBlocks = new List<List<string>>();
         for (; i < lines.Length; i++)
         {
-            var line = lines[i].TrimEnd();
-            if (line.Trim() == "---") { rawBlocks.Add(new List<string>()); continue; }
-            if (line.Trim() == "--" || line.Trim().Length == 0) continue;   // Seitenumbruch bzw. Leerzeile
-            rawBlocks[^1].Add(line.Trim());
+            var line = lines[i].Trim();
+            if (line == "---") { rawBlocks.Add(new List<string>()); continue; }
+            if (line == "--" || line.Length == 0) continue;   // Seitenumbruch bzw. Leerzeile
+            rawBlocks[^1].Add(line);
         }
 
         if (rawBlocks.All(b => b.Count == 0))
@@ -79,9 +79,10 @@ public sealed class SngParser
             var block = BuildBlock(raw, song.Blocks.Count, song.LangCount, warnings);
             if (block is null) continue;
             song.Blocks.Add(block);
-            if (block.Lines.Count(l => l.Language == 1) > SlideLines)
+            int primary = block.Lines.Count(l => l.Language == 1);
+            if (primary > SlideLines)
                 warnings.Add(new ImportWarning(WarningKind.LongBlock,
-                    $"{block.Label} hat {block.Lines.Count(l => l.Language == 1)} Zeilen – wird auf mehrere Folien verteilt."));
+                    $"{block.Label} hat {primary} Zeilen – wird auf mehrere Folien verteilt."));
         }
         if (song.Blocks.Count == 0)
             warnings.Add(new ImportWarning(WarningKind.NoBlocks, "Keine Textblöcke erkannt."));
