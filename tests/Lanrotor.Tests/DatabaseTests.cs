@@ -102,7 +102,7 @@ public class DatabaseTests
         using var db = dir.Db();
         var repo = new SongRepository(db);
         await repo.AddAsync(Songs.Make("Way Maker", "7115744"));
-        await repo.AddAsync(Songs.Make("Nummernlied", null, 5, "Buch"));
+        await repo.AddAsync(Songs.Make("Nummernlied", "1234567", 5, "Buch"));   // mit CCLI-Nummer: Nummer+Buch findet es trotzdem
         await repo.AddAsync(Songs.Make("Herr, bleib!"));
 
         Assert.Equal("Way Maker", (await repo.FindDuplicateAsync(Songs.Make("Anders", "CCLI 7115744")))?.Title);

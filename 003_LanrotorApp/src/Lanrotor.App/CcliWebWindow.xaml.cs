@@ -64,7 +64,7 @@ public partial class CcliWebWindow : Window
             DialogResult = true;
             Close();
         };
-        CancelButton.Click += (_, _) => { DialogResult = _importMode; Close(); };
+        CancelButton.Click += (_, _) => { if (!_importMode) DialogResult = false; Close(); };    // Import-Modus: mit Show() geöffnet, kein Dialog
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)

@@ -526,6 +526,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         SongCount = await _repo.CountAsync();
         await RefreshSongbooksAsync();     // Liederbuch-Filter ohne gelöschte Bücher
         await RunSearchAsync();
+        if (_currentPlanItem != null) return;      // Plan-Eintrag bleibt angezeigt
         if (keepId != null)
         {
             var again = SearchResults.FirstOrDefault(s => s.Id == keepId);
@@ -655,7 +656,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         try { exp = PlanExportCodec.Decode(File.ReadAllBytes(dlg.FileName)); }
         catch (Exception ex) { Status = "Ablauf-Datei ungültig oder beschädigt: " + ex.Message; return; }
 
-        _currentPlanId = 0;
+        NewPlan();      // Freigabestand des vorher offenen Plans zurücksetzen
         PlanName = string.IsNullOrWhiteSpace(exp.Manifest.PlanName) ? "Importierter Ablauf" : exp.Manifest.PlanName;
         Plan.Clear();
         int missing = 0;
@@ -1438,6 +1439,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
 
         SongCount = await _repo.CountAsync();
         await RunSearchAsync();
+        await RefreshSongbooksAsync();
         var summary = $"CCLI-Import: {added} neu, {updated} aktualisiert, {skipped} übersprungen" + (failed > 0 ? $", {failed} Fehler" : "") + ".";
         Status = summary;
         if (added + updated > 0)
@@ -1509,7 +1511,9 @@ public sealed class LiedmasterViewModel : ViewModelBase
         set
         {
             if (!Set(ref _selectedSong, value)) return;
+            if (value == null && _currentPlanItem != null) return;    // Liste neu geladen: Plan-Eintrag bleibt angezeigt
             _currentPlanItem = null;          // Suche ist nun der Anzeigeinhalt (überschreibt Ablaufplan-Auswahl)
+            if (_planSelection != null) { _planSelection = null; Raise("PlanSelection"); }
             BuildSlides();
             if (value != null) _ = CheckCloudForSelectedAsync(value);
         }
@@ -1800,6 +1804,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         Status = report + (firstError != null ? "  — Fehler: " + firstError : "");
         SongCount = await _repo.CountAsync();
         await RunSearchAsync();
+        await RefreshSongbooksAsync();
     }
 
     /// <summary>
@@ -1835,8 +1840,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
                 try
                 {
                     // Bereits vorhanden? (gleiche CCLI-Nr. irrelevant hier → über Nummer+Buch prüfen)
-                    var identity = Lanrotor.Domain.SongIdentity.Key(null, r.Number, r.Songbook, r.Title);
-                    var exists = await _repo.FindByIdentityAsync(identity);
+                    var exists = await _repo.FindDuplicateAsync(new Song { Title = r.Title, SongNumber = r.Number, Songbook = r.Songbook });
                     if (exists != null) skipped++;
                     else
                     {

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Windows;
-using System.Windows.Navigation;
 using Lanrotor.Core.Updates;
 
 namespace Lanrotor.App.Views;
@@ -29,7 +28,7 @@ public partial class UpdateAvailableWindow : Window
             ? "Eine neue Cantivo-Version steht bereit."
             : manifest.Summary;
         MetaText.Text = BuildMeta(manifest);
-        DetailsLink.RequestNavigate += OnDetailsNavigate;
+        DetailsLink.Click += (_, _) => OpenDetails();     // no NavigateUri: WPF raises no RequestNavigate
         DetailsLink.IsEnabled = !string.IsNullOrWhiteSpace(manifest.DetailsUrl);
 
         LaterButton.Click += (_, _) => { Deferred = true; DialogResult = false; };
@@ -48,12 +47,6 @@ public partial class UpdateAvailableWindow : Window
     {
         var mb = bytes / 1024.0 / 1024.0;
         return mb >= 1024 ? $"{mb / 1024:0.0} GB" : $"{mb:0} MB";
-    }
-
-    private void OnDetailsNavigate(object sender, RequestNavigateEventArgs e)
-    {
-        // Open the https details URL in the default browser.
-        OpenDetails();
     }
 
     private void OpenDetails()
