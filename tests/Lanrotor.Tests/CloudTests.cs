@@ -196,17 +196,24 @@ public class CloudTests
         var pull = await b.Sync.PullPlanIfNewerAsync(pulled);
         Assert.Equal(CloudPlanState.Conflict, pull.State);
         Assert.Equal("Sonntag (A)", pull.Remote?.Name);
+        Assert.Equal("Hochgeladen: Sonntag", await b.Sync.SyncPlanAsync(pulled));   // „Lokale Änderungen behalten“, dann Speichern
+        await a.Sync.SyncAllAsync();
+        var onA = await a.Plans.GetByIdAsync(plan.Id);
+        Assert.Equal(("Sonntag", true), (onA!.Name, onA.IsShared));             // B's Fassung ist da, der Plan bleibt freigegeben
         var copy = await b.Sync.ApplyRemotePlanAsCopyAsync(pull.Remote!);
         Assert.Equal("Sonntag (A) (Cloud-Kopie)", copy?.Name);
         Assert.NotEqual(plan.CloudKey, copy!.CloudKey);
 
         Assert.StartsWith("Nur der Eigentümer", await b.Sync.UnpublishPlanAsync(pulled));
         Assert.StartsWith("Freigabe zurückgenommen", await a.Sync.UnpublishPlanAsync(plan));
+        await a.Sync.SyncAllAsync();
+        Assert.Contains(await a.Plans.GetAllAsync(), p => p.Id == plan.Id);       // der lokale Plan bleibt erhalten
         await b.Sync.SyncAllAsync();
         Assert.DoesNotContain(await b.Plans.GetAllAsync(), p => p.CloudKey == plan.CloudKey);
         Assert.Contains(await b.Plans.GetAllAsync(), p => p.Id == copy.Id);
+        Assert.DoesNotContain(await a.Sync.ListSharedPlansAsync(), p => p.Key == copy.CloudKey);   // Kopie bleibt lokal
         Assert.Equal("Lokal gelöscht: " + copy.Name, await b.Sync.DeleteSharedPlanAsync(copy));
-        Assert.Equal("Gelöscht (auch online): Sonntag (A)", await a.Sync.DeleteSharedPlanAsync(plan));
+        Assert.Equal("Gelöscht (auch online): Sonntag", await a.Sync.DeleteSharedPlanAsync(plan));
         Assert.DoesNotContain(await a.Sync.ListSharedPlansAsync(), p => p.Key == plan.CloudKey);
     }
 }

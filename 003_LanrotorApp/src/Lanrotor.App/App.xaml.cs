@@ -70,11 +70,8 @@ namespace Lanrotor.App
             if (Cloud.IsConnected)
             {
                 // Automatisch einmal synchronisieren.
-                window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(async () =>
-                {
-                    string summary = await vm.RunCloudSyncAsync();
-                    if (!string.IsNullOrEmpty(summary)) vm.Status = summary;
-                }));
+                // Wie „☁ Abgleichen“: Abgleich, Status, Bibliothek und gespeicherte Pläne.
+                window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => vm.CloudRefreshCommand.Execute(null)));
             }
 
             // Lizenzhinweis beim Start.

@@ -336,7 +336,7 @@ public sealed class CloudSyncService
         var locals = await _plans.GetAllAsync(ct);
         var byKey = new Dictionary<string, ServicePlan>(StringComparer.Ordinal);
         foreach (var p in locals)
-            if (!string.IsNullOrWhiteSpace(p.CloudKey)) byKey[FirebaseRestClient.SafeKey(p.CloudKey)] = p;
+            if (p.IsShared && !string.IsNullOrWhiteSpace(p.CloudKey)) byKey[FirebaseRestClient.SafeKey(p.CloudKey)] = p;   // nur freigegebene Pläne
 
         IReadOnlyDictionary<string, CloudMeta> metas;
         try { metas = await _client.GetAllPlanMetaAsync(dbId, ct); }
@@ -381,12 +381,6 @@ public sealed class CloudSyncService
                     catch { fail++; }
                 }
                 continue;
-            }
-
-            if (meta is not null && !plan.IsShared)
-            {
-                plan.IsShared = true;
-                try { await _plans.SaveAsync(plan, ct); } catch { }
             }
 
             long localStamp = StampOf(plan);
@@ -483,7 +477,7 @@ public sealed class CloudSyncService
         if (remote is not null && remote.Deleted) return "Dieser Ablaufplan wurde online entfernt.";
         if (remote is null) { await PushPlanAsync(dbId, plan, ct); return "Online angelegt: " + plan.Name; }
         if (!localNewer && !remoteNewer) return "Bereits aktuell: " + plan.Name;
-        if (localNewer && !remoteNewer) { await PushPlanAsync(dbId, plan, ct); return "Hochgeladen: " + plan.Name; }
+        if (localNewer && (!remoteNewer || bStamp >= remote.UpdatedUtc)) { await PushPlanAsync(dbId, plan, ct); return "Hochgeladen: " + plan.Name; }
 
         var cloud = await _client.GetPlanAsync(dbId, key, ct);
         if (cloud is not null && await ApplyCloudPlanAsync(cloud, ct)) return "Von online aktualisiert: " + plan.Name;

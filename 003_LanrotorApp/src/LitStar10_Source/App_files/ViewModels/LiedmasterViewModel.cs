@@ -517,6 +517,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         };
         win.ShowDialog();
         RefreshBranding();
+        UpdateCloudStatus(); RaisePlanState();     // Verbindung kann sich geändert haben
     }
 
     /// <summary>Nach Datenbankänderung (Löschen/Wiederherstellen) UI aktualisieren.</summary>
@@ -883,7 +884,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         {
             Sync.MarkPlanChanged(saved);
             CloudStatus = "☁ Ablaufplan wird übertragen …";
-            try { Status = await Sync.SyncPlanAsync(saved); }
+            try { Status = await Sync.SyncPlanAsync(saved); _openPlanRemoteRev = await Sync.GetRemoteRevAsync(saved); }   // eigener Upload ist keine Online-Änderung
             catch { Status = "Ablaufplan vorgemerkt – Übertragung beim nächsten Abgleich."; }
             finally { UpdateCloudStatus(); }
         }
