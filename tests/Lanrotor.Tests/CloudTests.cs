@@ -199,7 +199,7 @@ public class CloudTests
         Assert.Equal("Hochgeladen: Sonntag", await b.Sync.SyncPlanAsync(pulled));   // „Lokale Änderungen behalten“, dann Speichern
         await a.Sync.SyncAllAsync();
         var onA = await a.Plans.GetByIdAsync(plan.Id);
-        Assert.Equal(("Sonntag", true), (onA!.Name, onA.IsShared));             // B's Fassung ist da, der Plan bleibt freigegeben
+        Assert.Equal(("Sonntag", true), (onA!.Name, onA.IsShared));             // die Fassung von B ist da, der Plan bleibt freigegeben
         var copy = await b.Sync.ApplyRemotePlanAsCopyAsync(pull.Remote!);
         Assert.Equal("Sonntag (A) (Cloud-Kopie)", copy?.Name);
         Assert.NotEqual(plan.CloudKey, copy!.CloudKey);
