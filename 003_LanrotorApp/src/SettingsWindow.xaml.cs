@@ -385,7 +385,7 @@ namespace Lanrotor.App
             CloudCreateButton.IsEnabled = false;
             try
             {
-                var result = await _cloud.CreateOrReconnectAsync(email, CloudNameBox.Text?.Trim() ?? "", AppInfo.Version);
+                var result = await _cloud.CreateOrReconnectAsync(email, CloudNameBox.Text?.Trim() ?? "", AppInfo.Version, CloudConnectPwBox.Text);
                 ShowCloudResult(result.Message, error: !result.Ok);
                 UpdateCloudUi();
             }

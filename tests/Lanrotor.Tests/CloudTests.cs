@@ -107,6 +107,12 @@ public class CloudTests
 
         b.Conn.Disconnect();
         Assert.False(b.Restarted().IsConnected);
+        // Neu verbinden als Eigentümer nur mit dem aktuellen Kennwort, nicht mit der E-Mail allein.
+        var current = a.Conn.Current.Password;
+        Assert.False((await b.Conn.CreateOrReconnectAsync("pastor@example.org", "", "1.0")).Ok);
+        Assert.True((await c.Conn.ConnectAsync(dbId, current)).Ok);
+        Assert.True((await b.Conn.CreateOrReconnectAsync("pastor@example.org", "", "1.0", current)).Ok);
+        Assert.True(b.Conn.Current!.IsOwner);
         Assert.Equal(dbId, a.Restarted().Current?.DbId);
     }
 

@@ -29,9 +29,10 @@ public sealed class CloudConnectionService
 
     public bool IsConnected => !string.IsNullOrWhiteSpace(Current?.DbId);
 
-    /// <summary>Legt die Online-Datenbank des Eigentümers an oder verbindet ihn neu (mit frischem Kennwort).</summary>
+    /// <summary>Legt die Online-Datenbank des Eigentümers an oder verbindet ihn neu (mit frischem Kennwort).
+    /// Neu verbinden verlangt das aktuelle Kennwort: das gespeicherte dieser Installation oder <paramref name="currentPassword"/>.</summary>
     public async Task<CloudConnectResult> CreateOrReconnectAsync(string email, string displayName, string appVersion,
-        CancellationToken ct = default)
+        string? currentPassword = null, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(email)) return new(false, "Bitte die E-Mail-Adresse eingeben.");
         string dbId = CloudIdentity.DatabaseIdFromEmail(email);
@@ -41,6 +42,9 @@ public sealed class CloudConnectionService
             var profile = await _client.GetProfileAsync(dbId, ct);
             if (profile is not null && profile.OwnerFingerprint != fingerprint)
                 return new(false, "Diese Datenbank-Kennung gehört zu einer anderen E-Mail-Adresse.");
+            if (string.IsNullOrWhiteSpace(currentPassword) && Current?.DbId == dbId) currentPassword = Current.Password;
+            if (profile is not null && !CloudIdentity.VerifyPassword(profile.PasswordSalt, profile.PasswordHash, (currentPassword ?? "").Trim()))
+                return new(false, "Diese Online-Datenbank besteht bereits. Zum Neuverbinden bitte ihr aktuelles Kennwort unter „Zugangskennwort“ eingeben.");
             bool created = profile is null;
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             profile ??= new CloudProfile { DbId = dbId, OwnerFingerprint = fingerprint, CreatedUtc = now, CreatedByApp = appVersion };
