@@ -35,7 +35,7 @@ public sealed class DisplayProfile
     public string TextColor { get; set; } = "#FFFFFF";
     public string AccentColor { get; set; } = "#159C8B";
     public string Template { get; set; } = "ModernFlow";
-    public string TextTransition { get; set; } = "Hart"; // Hart, Ueberblendung, Einarbeiten
+    public string TextTransition { get; set; } = "Hart"; // Hart, Crossfade, FadeUp, FadeDown, Slide, Zoom, Blur
     public int TransitionMs { get; set; }
 
     public static DisplayProfile Defaults() => new();

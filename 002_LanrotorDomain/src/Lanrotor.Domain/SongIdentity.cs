@@ -30,7 +30,7 @@ public static class SongIdentity
             return "ccli:" + (ccli ?? "").Trim().ToLowerInvariant();
         if (HasUniqueCcli(ccli, out var digits)) return "ccli:" + digits;
         if (number is { } n && !string.IsNullOrWhiteSpace(book))
-            return $"nr:" + NormBook(book) + "|" + n;
+            return "nr:" + NormBook(book) + "|" + n;
         return "title:" + NormText(title);
     }
 }
