@@ -250,7 +250,7 @@ public sealed class CloudSyncService
     /// <summary>Markiert einen lokal geänderten Plan als ausstehend; vergibt bei Bedarf einen Cloud-Schlüssel.</summary>
     public void MarkPlanChanged(ServicePlan plan)
     {
-        if (string.IsNullOrWhiteSpace(plan.CloudKey)) plan.CloudKey = Plans.PlanKey.New();
+        if (string.IsNullOrWhiteSpace(plan.CloudKey)) plan.CloudKey = PlanKey.New();
         _state.MarkPlanPending(plan.CloudKey, plan.Name);
     }
 
@@ -452,7 +452,7 @@ public sealed class CloudSyncService
         var copy = await CloudPlanCodec.FromCloudAsync(payload, remote.Key, _repo, _storage, ct, _images, _presentations);
         copy.Id = 0;
         copy.IsShared = false;
-        copy.CloudKey = Plans.PlanKey.New((await _plans.GetAllAsync(ct)).Select(p => p.CloudKey));
+        copy.CloudKey = PlanKey.New((await _plans.GetAllAsync(ct)).Select(p => p.CloudKey));
         copy.Name += " (Cloud-Kopie)";
         return await _plans.SaveAsync(copy, ct);
     }
@@ -469,15 +469,15 @@ public sealed class CloudSyncService
         string key = FirebaseRestClient.SafeKey(plan.CloudKey);
         var st = _state.GetPlan(key);
         var remote = await _client.GetPlanMetaAsync(dbId, key, ct);
-        long bStamp = StampOf(plan);
+        long localStamp = StampOf(plan);
         long remoteRev = RevOf(remote);
-        bool localNewer = st.PendingUpload || bStamp > st.LocalStamp;
+        bool localNewer = st.PendingUpload || localStamp > st.LocalStamp;
         bool remoteNewer = remote is not null && !remote.Deleted && remoteRev > st.Rev;
 
         if (remote is not null && remote.Deleted) return "Dieser Ablaufplan wurde online entfernt.";
         if (remote is null) { await PushPlanAsync(dbId, plan, ct); return "Online angelegt: " + plan.Name; }
         if (!localNewer && !remoteNewer) return "Bereits aktuell: " + plan.Name;
-        if (localNewer && (!remoteNewer || bStamp >= remote.UpdatedUtc)) { await PushPlanAsync(dbId, plan, ct); return "Hochgeladen: " + plan.Name; }
+        if (localNewer && (!remoteNewer || localStamp >= remote.UpdatedUtc)) { await PushPlanAsync(dbId, plan, ct); return "Hochgeladen: " + plan.Name; }
 
         var cloud = await _client.GetPlanAsync(dbId, key, ct);
         if (cloud is not null && await ApplyCloudPlanAsync(cloud, ct)) return "Von online aktualisiert: " + plan.Name;
@@ -631,11 +631,11 @@ public sealed class CloudSyncService
                 remote);
         }
 
-        CloudPlan? plankopie;
-        try { plankopie = await _client.GetPlanAsync(dbId, key, ct); }
+        CloudPlan? cloud;
+        try { cloud = await _client.GetPlanAsync(dbId, key, ct); }
         catch (Exception ex) { return new CloudPullResult(CloudPlanState.Error, "Abgleich fehlgeschlagen: " + ex.Message, 0, null); }
-        if (plankopie is null) return CloudPullResult.UpToDate();
-        return await ApplyCloudPlanAsync(plankopie, ct)
+        if (cloud is null) return CloudPullResult.UpToDate();
+        return await ApplyCloudPlanAsync(cloud, ct)
             ? new CloudPullResult(CloudPlanState.Current, $"Cloud-Version übernommen · Revision {remoteRev}", remoteRev, null)
             : new CloudPullResult(CloudPlanState.Error, "Die Cloud-Version konnte nicht übernommen werden.", 0, null);
     }
