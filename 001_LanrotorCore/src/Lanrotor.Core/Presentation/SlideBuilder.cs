@@ -100,7 +100,7 @@ public sealed class SlideBuilder
             if (runs.Count == 0 || runs[^1].resp != ln.Response) runs.Add((ln.Response, new List<LyricLine>()));
             runs[^1].items.Add(ln);
         }
-        var aligned = new List<List<LyricLine>>();
+        var slides = new List<List<LyricLine>>();
         var cur = new List<LyricLine>();
         int i = 0;
         while (i < runs.Count)
@@ -113,7 +113,7 @@ public sealed class SlideBuilder
             {
                 foreach (var ln in leader)
                 {
-                    if (cur.Count >= max) { aligned.Add(cur); cur = new List<LyricLine>(); }
+                    if (cur.Count >= max) { slides.Add(cur); cur = new List<LyricLine>(); }
                     cur.Add(ln);
                 }
                 continue;
@@ -121,14 +121,14 @@ public sealed class SlideBuilder
             var groupLen = leader.Count + resp.Count;
             if (cur.Count > 0 && cur.Count + groupLen > max)
             {
-                aligned.Add(cur);
+                slides.Add(cur);
                 cur = new List<LyricLine>();
             }
             cur.AddRange(leader);
             cur.AddRange(resp);
         }
-        if (cur.Count > 0) aligned.Add(cur);
-        return aligned.Count > 0 ? aligned : new List<List<LyricLine>> { lines };
+        if (cur.Count > 0) slides.Add(cur);
+        return slides.Count > 0 ? slides : new List<List<LyricLine>> { lines };
     }
 
     private static List<List<LyricLine>> SplitLogical(List<LyricLine> lines, int max, int emergencyMax)
@@ -136,9 +136,9 @@ public sealed class SlideBuilder
         if (lines.Count <= emergencyMax) return new List<List<LyricLine>> { lines };
         int parts = (int)Math.Ceiling(lines.Count / (double)max);
         int per = (int)Math.Ceiling(lines.Count / (double)parts);
-        var aligned = new List<List<LyricLine>>();
-        for (int start = 0; start < lines.Count; start += per) aligned.Add(lines.Skip(start).Take(per).ToList());
-        return aligned;
+        var slides = new List<List<LyricLine>>();
+        for (int start = 0; start < lines.Count; start += per) slides.Add(lines.Skip(start).Take(per).ToList());
+        return slides;
     }
 
     // Pure helper kept for unit tests. No widow fix: the even split already
