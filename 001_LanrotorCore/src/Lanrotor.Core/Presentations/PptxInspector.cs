@@ -64,10 +64,7 @@ public static class PptxInspector
         var presentation = LoadXml(zip, "ppt/presentation.xml");
         var rels = LoadXml(zip, "ppt/_rels/presentation.xml.rels");
         if (presentation?.Root == null || rels?.Root == null)
-            return zip.Entries
-                      .Where(en => en.FullName.StartsWith("ppt/slides/slide", StringComparison.OrdinalIgnoreCase)
-                                && en.FullName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
-                      .OrderBy(en => SlideNumber(en.FullName)).Select(en => en.FullName).ToList();
+            return OrderedSlidePathsFallback(zip);
         var map = rels.Root.Elements().Where(r => r.Name.LocalName == "Relationship"
                                                && r.Attribute("Id") != null && r.Attribute("Target") != null)
                            .GroupBy(r => (string)r.Attribute("Id")!)      // a duplicate Id must not throw
