@@ -1,8 +1,6 @@
-using System.IO.Compression;
 using System.Text.Json;
 using Lanrotor.Core.Repositories;
 using Lanrotor.Domain;
-using DomainSong = Lanrotor.Domain.Song;
 
 namespace Lanrotor.Core.Backup;
 

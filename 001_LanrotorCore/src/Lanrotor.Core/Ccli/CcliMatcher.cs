@@ -98,7 +98,7 @@ public sealed class CcliMatcher
     public static string NormText(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return string.Empty;
-        var chars = s!.ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || char.IsWhiteSpace(c)).ToArray();
+        var chars = s.ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || char.IsWhiteSpace(c)).ToArray();
         return string.Join(' ', new string(chars).Split(' ', StringSplitOptions.RemoveEmptyEntries));
     }
 }

@@ -1,5 +1,3 @@
-using Lanrotor.Core.Plans;
-
 namespace Lanrotor.Core.Cloud;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using Lanrotor.Domain;
 
 namespace Lanrotor.Core.Cloud;
 
