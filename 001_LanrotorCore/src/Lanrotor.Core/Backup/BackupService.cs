@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Lanrotor.Core.Repositories;
 using Lanrotor.Domain;
 

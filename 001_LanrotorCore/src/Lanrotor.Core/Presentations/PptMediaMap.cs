@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using System.Xml.Linq;
 
 namespace Lanrotor.Core.Presentations;
 
