@@ -86,8 +86,8 @@ public sealed class LibreOfficeSession : IPresentationSession
     {
         var hwnd = Window();
         if (hwnd == IntPtr.Zero) return;
-        PostMessage(hwnd, WM_KEYDOWN, (IntPtr)virtualKey, IntPtr.Zero);
-        PostMessage(hwnd, WM_KEYUP, (IntPtr)virtualKey, IntPtr.Zero);
+        PostMessage(hwnd, WM_KEYDOWN, virtualKey, IntPtr.Zero);
+        PostMessage(hwnd, WM_KEYUP, virtualKey, IntPtr.Zero);
     }
 
     private bool HasExited()
