@@ -13,7 +13,7 @@ using System.Windows.Threading;
 
 namespace Lanrotor.App
 {
-    public partial class App : System.Windows.Application
+    public partial class App : Application
     {
         private readonly AppUpdateService _updateService = new();
         private AppUpdateCoordinator? _updateCoordinator;
@@ -38,15 +38,15 @@ namespace Lanrotor.App
             var firebase = new FirebaseRestClient();
             Cloud = new CloudConnectionService(firebase, root);
 
-            var factory = new LanrotorDbContextFactory(System.IO.Path.Combine(root, "lanrotor.db"));
+            var factory = new LanrotorDbContextFactory(Path.Combine(root, "lanrotor.db"));
             LanrotorDbContext db = factory.Create();
             var repo = new SongRepository(db);
             var planRepo = new PlanRepository(db);
             Sync = new CloudSyncService(firebase, Cloud, repo, new CloudStateStore(root), planRepo,
-                new Lanrotor.Core.Cloud.FirebaseStorageClient(), new Lanrotor.Core.Cloud.ImageCache(root),
+                new FirebaseStorageClient(), new ImageCache(root),
                 new Lanrotor.App.Presentations.PresentationBlobStore());
             var importer = new SongImporter(repo, new Lanrotor.Core.Sng.SngParser());
-            var settings = new SettingsStore(System.IO.Path.Combine(root, "settings.json"));
+            var settings = new SettingsStore(Path.Combine(root, "settings.json"));
 
             var vm = new LiedmasterViewModel(repo, importer, planRepo, settings)
             {
@@ -79,7 +79,7 @@ namespace Lanrotor.App
 
             // Startargumente: .txt-Dateien → direkter CCLI-Import.
             string[] txtArgs = e.Args
-                .Where(a => a.EndsWith(".txt", System.StringComparison.OrdinalIgnoreCase))
+                .Where(a => a.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
             if (txtArgs.Length > 0)
                 window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => vm.ImportCcliPaths(txtArgs));
@@ -137,7 +137,7 @@ namespace Lanrotor.App
                     st.DaysUntilExpiry is { } days && days <= 30:
                     MessageBox.Show(owner,
                         $"Ihre Cantivo-Lizenz läuft am {st.ExpiresUtc!.Value.ToLocalTime():dd.MM.yyyy} aus " +
-                        $"(in {System.Math.Max(0, days)} Tagen).\n\nBitte rechtzeitig verlängern.",
+                        $"(in {Math.Max(0, days)} Tagen).\n\nBitte rechtzeitig verlängern.",
                         "Lizenz läuft bald ab", MessageBoxButton.OK, MessageBoxImage.Information);
                     break;
                 case LicenseState.SupporterGrace:

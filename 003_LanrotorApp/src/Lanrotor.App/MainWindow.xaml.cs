@@ -87,14 +87,14 @@ public partial class MainWindow : Window
     // weg und die Liste waehlt wieder einzeln.
     private void MultiSelect_Checked(object sender, RoutedEventArgs e)
     {
-        LibraryList.SelectionMode = System.Windows.Controls.SelectionMode.Multiple;
+        LibraryList.SelectionMode = SelectionMode.Multiple;
         UpdateSelectionCount();
     }
 
     private void MultiSelect_Unchecked(object sender, RoutedEventArgs e)
     {
         LibraryList.SelectedItems.Clear();
-        LibraryList.SelectionMode = System.Windows.Controls.SelectionMode.Single;
+        LibraryList.SelectionMode = SelectionMode.Single;
         UpdateSelectionCount();
     }
 
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             EasingFunction = new System.Windows.Media.Animation.CubicEase
                 { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
         };
-        LibraryPanel.BeginAnimation(System.Windows.FrameworkElement.WidthProperty, anim);
+        LibraryPanel.BeginAnimation(FrameworkElement.WidthProperty, anim);
 
         if (open)
         {
@@ -233,17 +233,17 @@ public partial class MainWindow : Window
     // Den Plan-Eintrag des ListBoxItem holen, in dem die Quelle liegt.
     private static PlanItemVm? ItemUnder(DependencyObject? src)
     {
-        while (src != null && src is not System.Windows.Controls.ListBoxItem)
+        while (src != null && src is not ListBoxItem)
             src = ParentOf(src);
-        return (src as System.Windows.Controls.ListBoxItem)?.DataContext as PlanItemVm;
+        return (src as ListBoxItem)?.DataContext as PlanItemVm;
     }
 
     // Klick auf eine Schaltflaeche innerhalb des markierten Eintrags.
     private static bool IsOverInteractive(DependencyObject? src)
     {
-        while (src != null && src is not System.Windows.Controls.ListBoxItem)
+        while (src != null && src is not ListBoxItem)
         {
-            if (src is System.Windows.Controls.Primitives.ButtonBase) return true;
+            if (src is ButtonBase) return true;
             src = ParentOf(src);
         }
         return false;
@@ -252,5 +252,5 @@ public partial class MainWindow : Window
     private static DependencyObject? ParentOf(DependencyObject obj)
         => obj is System.Windows.Media.Visual || obj is System.Windows.Media.Media3D.Visual3D
             ? System.Windows.Media.VisualTreeHelper.GetParent(obj)
-            : System.Windows.LogicalTreeHelper.GetParent(obj);
+            : LogicalTreeHelper.GetParent(obj);
 }

@@ -96,9 +96,9 @@ public partial class PresentationImportWindow : Window
     }
 
     /// <summary>Lädt die Vorschaubilder mit reduzierter Breite; nicht ladbare Bilder werden übersprungen.</summary>
-    private List<System.Windows.Media.ImageSource> LoadThumbnails(string hash)
+    private List<ImageSource> LoadThumbnails(string hash)
     {
-        var list = new List<System.Windows.Media.ImageSource>();
+        var list = new List<ImageSource>();
         foreach (var path in _store.ThumbnailPaths(hash))
         {
             try

@@ -12,7 +12,6 @@ using Lanrotor.Core.Cloud;
 using Lanrotor.Core.Repositories;
 using Lanrotor.Core.Presentations;
 using Lanrotor.Core.Settings;
-using Lanrotor.Domain;
 using Lanrotor.Licensing;
 
 namespace Lanrotor.App
@@ -462,7 +461,7 @@ namespace Lanrotor.App
             CountText.Text = $"{count} Lieder in der Datenbank";
         }
 
-        private System.IProgress<BackupProgress> UiProgress() => new Progress<BackupProgress>(p =>
+        private IProgress<BackupProgress> UiProgress() => new Progress<BackupProgress>(p =>
         {
             ProgressPanel.Visibility = Visibility.Visible;
             Progress.IsIndeterminate = p.Indeterminate;

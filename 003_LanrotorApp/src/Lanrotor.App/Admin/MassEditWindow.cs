@@ -148,10 +148,10 @@ public partial class MassEditWindow : Window
         if (n == 0) { ResultText.Foreground = (System.Windows.Media.Brush)FindResource("WarnBrush");
             ResultText.Text = "Keine Lieder passen zur Bedingung – nichts geändert."; return; }
 
-        var go = System.Windows.MessageBox.Show(this,
+        var go = MessageBox.Show(this,
             $"{n} Lied(er) werden geändert. Fortfahren?\n\nTipp: Vorher in den Einstellungen ein Backup exportieren.",
-            "Experten-Einstellungen – anwenden", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning);
-        if (go != System.Windows.MessageBoxResult.Yes) return;
+            "Experten-Einstellungen – anwenden", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+        if (go != MessageBoxResult.Yes) return;
 
         ApplyButton.IsEnabled = PreviewButton.IsEnabled = false;
         try

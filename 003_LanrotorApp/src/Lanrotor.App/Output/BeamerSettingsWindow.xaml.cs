@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
@@ -44,7 +43,7 @@ public partial class BeamerSettingsWindow : Window
 
     private readonly DisplayProfile _profile;
     private readonly SettingsStore? _settings;
-    private IReadOnlyList<MonitorInfo> _monitors = System.Array.Empty<MonitorInfo>();
+    private IReadOnlyList<MonitorInfo> _monitors = Array.Empty<MonitorInfo>();
     private string? _selectedId;
 
     /// <summary>True when the user chose Start (OK) rather than Cancel, so the
@@ -139,7 +138,7 @@ public partial class BeamerSettingsWindow : Window
         {
             var names = _settings.Load().Profiles.Select(p => p.Name).ToList();
             ProfileCombo.ItemsSource = names;
-            ProfileCombo.SelectedItem = names.FirstOrDefault(n => n.Equals(_profile.Name, System.StringComparison.OrdinalIgnoreCase));
+            ProfileCombo.SelectedItem = names.FirstOrDefault(n => n.Equals(_profile.Name, StringComparison.OrdinalIgnoreCase));
             ProfileCombo.SelectionChanged += OnProfilePicked;
         }
 
@@ -159,9 +158,9 @@ public partial class BeamerSettingsWindow : Window
         VPosSlider.Value = _profile.VerticalPositionPercent;
         VPosValue.Text = VPosText((int)VPosSlider.Value);
         // Text transition and layout template.
-        var ti = System.Array.FindIndex(Transitions, t => t.Value == _profile.TextTransition);
+        var ti = Array.FindIndex(Transitions, t => t.Value == _profile.TextTransition);
         TransitionCombo.SelectedIndex = ti >= 0 ? ti : 1; // default: Crossfade
-        var pi = System.Array.FindIndex(Templates, t => t.Value == _profile.Template);
+        var pi = Array.FindIndex(Templates, t => t.Value == _profile.Template);
         TemplateCombo.SelectedIndex = pi >= 0 ? pi : 0;
         DurationSlider.Value = _profile.TransitionMs;
         DurationValue.Text = $"{_profile.TransitionMs} ms";
@@ -197,15 +196,15 @@ public partial class BeamerSettingsWindow : Window
         BadgePreviewLabel.FontSize = Math.Max(5, opx * 0.62 * SCALE);
 
         // Measure pill width (auto-sizes to content).
-        BadgePreviewPill.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+        BadgePreviewPill.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         double pillW = BadgePreviewPill.DesiredSize.Width;
 
         // Horizontal: left edge → right edge travel (canvas 300 px).
         double travelW = Math.Max(0, 300 - pillW - 2 * m * SCALE);
         double left = m * SCALE + travelW * hp;
         double top  = m * SCALE; // vertical always at the specified margin from top
-        System.Windows.Controls.Canvas.SetLeft(BadgePreviewPill, left);
-        System.Windows.Controls.Canvas.SetTop(BadgePreviewPill, top);
+        Canvas.SetLeft(BadgePreviewPill, left);
+        Canvas.SetTop(BadgePreviewPill, top);
     }
 
     private void OnProfilePicked(object sender, SelectionChangedEventArgs e)

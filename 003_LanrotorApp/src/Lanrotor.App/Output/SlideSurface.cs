@@ -49,8 +49,8 @@ public sealed class SlideSurface : Border
     private readonly Border _pill;
     private readonly StackPanel _pillTop;
     private readonly TextBlock _num, _label;
-    private readonly System.Windows.Controls.TextBlock _slideTitle;
-    private readonly System.Windows.Controls.TextBlock _body;
+    private readonly TextBlock _slideTitle;
+    private readonly TextBlock _body;
     /// <summary>Title slide = a vertically centred cover (number badge + bold
     /// title + accent underline, subtitle pill and copyright zone below), shown
     /// instead of the body block.</summary>
@@ -65,7 +65,7 @@ public sealed class SlideSurface : Border
     /// <summary>The element that gets animated: the text layer only. The template
     /// decorations (corner shard, wedge, band, bar) are background art that
     /// stays fixed.</summary>
-    public System.Windows.FrameworkElement AnimationTarget => _textLayer;
+    public FrameworkElement AnimationTarget => _textLayer;
 
     public SlideSurface()
     {
@@ -76,7 +76,7 @@ public sealed class SlideSurface : Border
 
         _textLayer = new Grid();
 
-        _photo = new Image { Visibility = Visibility.Collapsed, Stretch = System.Windows.Media.Stretch.UniformToFill };
+        _photo = new Image { Visibility = Visibility.Collapsed, Stretch = Stretch.UniformToFill };
         _photoDim = new Border { Visibility = Visibility.Collapsed, Background = new SolidColorBrush(Color.FromArgb(0x80, 0x08, 0x1E, 0x28)) };
 
         _shard = new Border();
@@ -102,7 +102,7 @@ public sealed class SlideSurface : Border
         _num = new TextBlock { FontWeight = FontWeights.Bold };
         _label = new TextBlock { FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         _slideTitle = new TextBlock { FontWeight = FontWeights.Medium, HorizontalAlignment = HorizontalAlignment.Right, TextTrimming = TextTrimming.CharacterEllipsis };
-        _pillTop = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        _pillTop = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         _pillTop.Children.Add(_num);
         _pillTop.Children.Add(_label);
         var pillContent = new StackPanel();
@@ -149,14 +149,14 @@ public sealed class SlideSurface : Border
         _root.Children.Add(_accentLine);
         _root.Children.Add(_progressTrack);
         _root.Children.Add(_progressFill);
-        _textLayer.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
+        _textLayer.RenderTransformOrigin = new Point(0.5, 0.5);
         _textLayer.Children.Add(_body);
         _textLayer.Children.Add(_coverGrid);
         _textLayer.Children.Add(_pill);
         _root.Children.Add(_textLayer);
 
         // Presented image slide (full-bleed). Highest layer so it replaces text.
-        _slideImage = new Image { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Stretch = System.Windows.Media.Stretch.Uniform };
+        _slideImage = new Image { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Stretch = Stretch.Uniform };
         _imgCopyright = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Right };
         _imgCopyrightHost = new Border { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Child = _imgCopyright };
         _root.Children.Add(_slideImage);
@@ -168,7 +168,7 @@ public sealed class SlideSurface : Border
     private static SolidColorBrush Brush(string hex)
     {
         try { return (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!; }
-        catch { return new SolidColorBrush(System.Windows.Media.Colors.Black); }
+        catch { return new SolidColorBrush(Colors.Black); }
     }
 
     /// <summary>Hex color with an explicit alpha.</summary>
@@ -219,7 +219,7 @@ public sealed class SlideSurface : Border
 
         var accent = Brush(p.AccentColor);
         Background = isHell ? Brush("#F4F6F7") : Brush(p.StageColor);
-        var textBrush = isHell ? Brush("#12333F") : System.Windows.Media.Brushes.White;
+        var textBrush = isHell ? Brush("#12333F") : Brushes.White;
         double pad = p.ContentPadding;
         double areaW = Math.Max(1, rw - 2 * pad);
         double areaH = Math.Max(1, rh - 2 * pad);
@@ -248,7 +248,7 @@ public sealed class SlideSurface : Border
         // darkening scrim so the text stays legible.
         bool hasPhoto = tpl == "FotoOverlay"
             && !string.IsNullOrWhiteSpace(p.BackgroundImagePath)
-            && System.IO.File.Exists(p.BackgroundImagePath);
+            && File.Exists(p.BackgroundImagePath);
         if (hasPhoto)
         {
             try
@@ -569,7 +569,7 @@ public sealed class SlideSurface : Border
     /// slide on a black stage, with an optional copyright caption.</summary>
     private void RenderImage(Slide slide, double renderW, double renderH)
     {
-        Background = System.Windows.Media.Brushes.Black;
+        Background = Brushes.Black;
         _textLayer.Visibility = Visibility.Collapsed;
         _slideImage.Visibility = Visibility.Visible;
         _slideImage.Source = LoadImage(slide.ImageData);
@@ -621,7 +621,7 @@ public sealed class SlideSurface : Border
         b.Margin = margin;
         b.CornerRadius = new CornerRadius(radius);
         b.Opacity = opacity;
-        b.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
-        b.RenderTransform = angle == 0 ? null : new System.Windows.Media.RotateTransform(angle);
+        b.RenderTransformOrigin = new Point(0.5, 0.5);
+        b.RenderTransform = angle == 0 ? null : new RotateTransform(angle);
     }
 }

@@ -1,6 +1,5 @@
 using Lanrotor.Core.Cloud;
 using Lanrotor.Core.Plans;
-using Lanrotor.Core.Presentations;
 
 namespace Lanrotor.App.Presentations;
 

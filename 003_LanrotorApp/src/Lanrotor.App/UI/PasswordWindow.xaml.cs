@@ -19,7 +19,7 @@ public partial class PasswordWindow : Window
         var expected = DateTime.Now.ToString("HHmm");
         if (Pw.Password == expected) { DialogResult = true; Close(); return; }
         ErrorText.Text = "Falsches Kennwort.";
-        ErrorText.Visibility = System.Windows.Visibility.Visible;
+        ErrorText.Visibility = Visibility.Visible;
         Pw.Clear();
         Pw.Focus();
     }

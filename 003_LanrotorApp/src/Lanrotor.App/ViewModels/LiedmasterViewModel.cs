@@ -59,8 +59,8 @@ public sealed class LiedmasterViewModel : ViewModelBase
     private bool _applyingLoopFromSlide;
 
     public DisplayProfile Profile => _profile;
-    public int TargetMonitorWidth => Lanrotor.App.Output.MonitorService.Find(_profile.TargetMonitorId)?.Width ?? 1920;
-    public int TargetMonitorHeight => Lanrotor.App.Output.MonitorService.Find(_profile.TargetMonitorId)?.Height ?? 1080;
+    public int TargetMonitorWidth => MonitorService.Find(_profile.TargetMonitorId)?.Width ?? 1920;
+    public int TargetMonitorHeight => MonitorService.Find(_profile.TargetMonitorId)?.Height ?? 1080;
 
     private int _gridColumns = 3;
 
@@ -357,7 +357,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
             try
             {
                 var changes = await Sync.DescribeRemoteChangesAsync(plan);
-                PlanChangeSummary = changes.Count > 0 ? string.Join("\n", changes!) : "Der Ablaufplan wurde online geändert.";
+                PlanChangeSummary = changes.Count > 0 ? string.Join("\n", changes) : "Der Ablaufplan wurde online geändert.";
             }
             catch { PlanChangeSummary = "Der Ablaufplan wurde online geändert."; }
             PlanOutdated = true;
@@ -386,7 +386,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(url)) return;
         try
         {
-            System.Windows.Clipboard.SetText(url);
+            Clipboard.SetText(url);
             Status = "Link kopiert: " + url;
         }
         catch { Status = "Der Link konnte nicht kopiert werden (Zwischenablage belegt)."; }
@@ -421,7 +421,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
     {
         if (Sync == null || pull.Remote == null) return;
         var w = new PlanConflictWindow(plan.Name, pull.RemoteRevision, null)
-        { Owner = System.Windows.Application.Current.MainWindow };
+        { Owner = Application.Current.MainWindow };
         w.ShowDialog();
         switch (w.Choice)
         {
@@ -505,7 +505,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
     public void OpenSettings()
     {
         var win = new SettingsWindow(
-            new Lanrotor.Core.Backup.BackupService(_repo, AppInfo.Version),
+            new BackupService(_repo, AppInfo.Version),
             _repo,
             OpenBeamerSettings,
             RefreshAfterDbChangeAsync,
@@ -513,7 +513,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
             Cloud,
             Sync)
         {
-            Owner = System.Windows.Application.Current.MainWindow
+            Owner = Application.Current.MainWindow
         };
         win.ShowDialog();
         RefreshBranding();
@@ -538,9 +538,9 @@ public sealed class LiedmasterViewModel : ViewModelBase
 
     private void OpenBeamerSettings()
     {
-        var win = new Lanrotor.App.Output.BeamerSettingsWindow(_profile, _settings)
+        var win = new BeamerSettingsWindow(_profile, _settings)
         {
-            Owner = System.Windows.Application.Current.MainWindow
+            Owner = Application.Current.MainWindow
         };
         if (win.ShowDialog() == true && win.StartRequested)
         {
@@ -827,7 +827,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         if (plan.IsShared && string.IsNullOrWhiteSpace(plan.CloudKey))
         {
             var existingKeys = (await _plans.GetAllAsync()).Select(p => p.CloudKey);
-            plan.CloudKey = Lanrotor.Core.Plans.PlanKey.New(existingKeys!);
+            plan.CloudKey = PlanKey.New(existingKeys!);
         }
 
         int order = 0;
@@ -844,7 +844,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
                     Order = order++,
                     SongId = null,
                     Title = item.Title,
-                    ImagesJson = Lanrotor.Core.Plans.PlanImageCodec.Encode(item.Images),
+                    ImagesJson = PlanImageCodec.Encode(item.Images),
                 });
             }
             else if (item.IsPresentation)
@@ -854,7 +854,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
                     Order = order++,
                     SongId = null,
                     Title = item.Title,
-                    PresentationJson = Lanrotor.Core.Plans.PlanPresentationCodec.Encode(item.Presentation),
+                    PresentationJson = PlanPresentationCodec.Encode(item.Presentation),
                 });
             }
             else
@@ -902,7 +902,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         _currentPlanCloudKey = null;
         PlanOutdated = false;
         RaisePlanState();
-        PlanName = Lanrotor.Core.Plans.PlanKey.SuggestName(null);
+        PlanName = PlanKey.SuggestName(null);
         Plan.Clear();
         Status = "Neuer Ablaufplan.";
     }
@@ -965,13 +965,13 @@ public sealed class LiedmasterViewModel : ViewModelBase
         {
             if (!string.IsNullOrWhiteSpace(entry.ImagesJson))
             {
-                var images = Lanrotor.Core.Plans.PlanImageCodec.Decode(entry.ImagesJson);
+                var images = PlanImageCodec.Decode(entry.ImagesJson);
                 if (images.Count > 0) Plan.Add(WirePlanItem(new PlanItemVm(entry.Title, images)));
                 continue;
             }
             if (!string.IsNullOrWhiteSpace(entry.PresentationJson))
             {
-                var pres = Lanrotor.Core.Plans.PlanPresentationCodec.Decode(entry.PresentationJson!);
+                var pres = PlanPresentationCodec.Decode(entry.PresentationJson!);
                 if (pres != null)
                 {
                     if (string.IsNullOrWhiteSpace(pres.Title)) pres.Title = entry.Title;
@@ -994,8 +994,8 @@ public sealed class LiedmasterViewModel : ViewModelBase
             else if (!string.IsNullOrWhiteSpace(entry.Title))
             {
                 // Weder unter der alten Nummer noch über den Schlüssel vorhanden → als nicht aufgelöst anzeigen
-                var dummy = new Lanrotor.Core.Plans.PlanExportEntry { Title = entry.Title, Identity = entry.SongIdentityKey };
-                Plan.Add(new PlanItemVm(MakePlaceholder(dummy), dummy));
+                var missingRef = new PlanExportEntry { Title = entry.Title, Identity = entry.SongIdentityKey };
+                Plan.Add(new PlanItemVm(MakePlaceholder(missingRef), missingRef));
             }
         }
         Status = $"Ablaufplan '{plan.Name}' geladen ({Plan.Count} Lieder).";
@@ -1101,10 +1101,10 @@ public sealed class LiedmasterViewModel : ViewModelBase
     private async Task OfferCloudSyncAsync(Song song)
     {
         if (Sync == null || !Sync.IsConnected) return;
-        var answer = System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow,
+        var answer = MessageBox.Show(Application.Current.MainWindow,
             "Änderung auch mit der Online-Datenbank abgleichen?\n\nOhne Internetverbindung wird die Änderung vorgemerkt und automatisch übertragen, sobald du online bist.",
-            "Online-Abgleich", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
-        if (answer != System.Windows.MessageBoxResult.Yes) return;
+            "Online-Abgleich", MessageBoxButton.YesNo, MessageBoxImage.Question);
+        if (answer != MessageBoxResult.Yes) return;
 
         Sync.MarkSongChanged(song);
         UpdateCloudStatus();
@@ -1121,11 +1121,11 @@ public sealed class LiedmasterViewModel : ViewModelBase
             var cloud = await Sync.CheckForNewerAsync(song);
             if (cloud == null) return;
             var when = DateTimeOffset.FromUnixTimeMilliseconds(cloud.Meta.UpdatedUtc).ToLocalTime();
-            var answer = System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow,
+            var answer = MessageBox.Show(Application.Current.MainWindow,
                 $"Für „{song.Title}“ liegt online eine neuere Fassung vor (Stand: {when:dd.MM.yyyy HH:mm}).\n\n" +
                 "Soll die Online-Fassung übernommen werden? Die lokale Fassung wird dabei ersetzt.",
-                "Neuere Fassung online", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
-            if (answer != System.Windows.MessageBoxResult.Yes) return;
+                "Neuere Fassung online", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            if (answer != MessageBoxResult.Yes) return;
             if (await Sync.ApplyCloudSongAsync(cloud))
             {
                 Status = "Online-Fassung übernommen.";
@@ -1194,13 +1194,13 @@ public sealed class LiedmasterViewModel : ViewModelBase
         if (item == null || !item.IsPresentation) { Status = "Kein PowerPoint-Baustein ausgewählt."; return; }
         var path = _presentations.FindOriginal(item.Presentation!.FileHash);
         if (path == null) { Status = "Präsentationsdatei nicht im Cache – bitte erneut importieren."; return; }
-        var engine = Lanrotor.App.Presentations.PresentationEngines.Preferred();
+        var engine = PresentationEngines.Preferred();
         if (!engine.IsAvailable) { Status = "Präsentations-Engine wurde nicht gefunden (LibreOffice/PowerPoint)."; return; }
 
         StopPresentation();
         // Zielmonitor für die Vollbild-Darbietung
         Lanrotor.Core.Presentations.ScreenBounds? target = null;
-        var mon = Lanrotor.App.Output.MonitorService.Find(_profile.TargetMonitorId);
+        var mon = MonitorService.Find(_profile.TargetMonitorId);
         if (mon != null) target = new Lanrotor.Core.Presentations.ScreenBounds(mon.X, mon.Y, mon.Width, mon.Height);
         try
         {
@@ -1677,7 +1677,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
                     Kind = SlideKind.Image,
                     Title = im.Name,
                     Copyright = im.Copyright,
-                    ImageData = Lanrotor.Core.Plans.PlanImageCodec.Bytes(im)
+                    ImageData = PlanImageCodec.Bytes(im)
                 });
 
             if (_beamer.IsLive)
@@ -1744,7 +1744,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
             double ow = mon?.Width ?? (_profile.ContentWidth > 0 ? _profile.ContentWidth : 1920);
             double oh = mon?.Height ?? ow * 9 / 16;
             double pad = _profile.ContentPadding;
-            var fam = (System.Windows.Media.FontFamily)System.Windows.Application.Current.FindResource("FontBrand");
+            var fam = (FontFamily)Application.Current.FindResource("FontBrand");
             ReadingScaler.Apply(Slides, Math.Max(1.0, ow - 2 * pad), Math.Max(1.0, oh - 2 * pad), fam,
                 _profile.LineSpacing, _profile.FontMin, _profile.FontMax);
         }
@@ -1881,7 +1881,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
     private static List<MissingRow> ParseMissingCsv(string path)
     {
         var rows = new List<MissingRow>();
-        var lines = File.ReadAllLines(path, System.Text.Encoding.UTF8);
+        var lines = File.ReadAllLines(path, Encoding.UTF8);
         if (lines.Length == 0) return rows;
         char sep = lines[0].Contains(';') ? ';' : lines[0].Contains('\t') ? '\t' : ',';
 
@@ -1920,7 +1920,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
     /// <summary>CSV-Zeile beachtet Anführungszeichen (für Copyright etc.).</summary>
     private static List<string> SplitCsv(string line, char sep)
     {
-        var res = new List<string>(); var cur = new System.Text.StringBuilder(); bool inQ = false;
+        var res = new List<string>(); var cur = new StringBuilder(); bool inQ = false;
         foreach (char ch in line)
         {
             if (ch == '"') { inQ = !inQ; continue; }

@@ -66,7 +66,7 @@ public sealed class PlanItemVm : ViewModelBase
   {
     get
     {
-      return IsMissing && Lanrotor.Domain.SongIdentity.HasUniqueCcli(MissingRef?.CcliNumber, out _);
+      return IsMissing && SongIdentity.HasUniqueCcli(MissingRef?.CcliNumber, out _);
     }
   }
 
