@@ -218,8 +218,7 @@ public partial class CcliWebWindow : Window
             && !url.Contains("profile.ccli.com", StringComparison.OrdinalIgnoreCase);
         if (onSongSelect && _pendingTerm.Length > 0)
         {
-            var term = _pendingTerm;
-            Navigate(term);
+            Navigate(_pendingTerm);
             return;
         }
         // Zurück zur Ergebnisliste: den zuletzt gesuchten Begriff wiederherstellen.

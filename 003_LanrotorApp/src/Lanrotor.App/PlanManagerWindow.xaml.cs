@@ -180,10 +180,10 @@ public partial class PlanManagerWindow : Window
         }
 
         string question = owner
-            ? $"Ablaufplan „{plan.Name}" + "“ endgültig löschen?\n\n"
+            ? $"Ablaufplan „{plan.Name}“ endgültig löschen?\n\n"
               + "Er wird auch aus der Online-Datenbank entfernt und verschwindet beim nächsten "
               + "Abgleich auf allen verbundenen PCs."
-            : $"Ablaufplan „{plan.Name}" + "“ nur auf diesem PC löschen?\n\n"
+            : $"Ablaufplan „{plan.Name}“ nur auf diesem PC löschen?\n\n"
               + "In der Online-Datenbank bleibt er erhalten.";
         var confirm = MessageBox.Show(this, question, "Löschen", MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (confirm != MessageBoxResult.Yes) return;
@@ -235,7 +235,7 @@ public partial class PlanManagerWindow : Window
     {
         if (SelectedLocal == null) { Show("Bitte einen lokalen Ablaufplan auswählen.", error: true); return; }
         var plan = SelectedLocal.Plan;
-        var confirm = MessageBox.Show(this, $"Ablaufplan „{plan.Name}" + "“ wirklich löschen?",
+        var confirm = MessageBox.Show(this, $"Ablaufplan „{plan.Name}“ wirklich löschen?",
             "Löschen", MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (confirm != MessageBoxResult.Yes) return;
         await _plans.DeleteAsync(plan.Id);

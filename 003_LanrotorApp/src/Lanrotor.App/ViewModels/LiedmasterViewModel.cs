@@ -731,7 +731,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
             var win = new CcliWebWindow(ImportOneCcliFileAsync, searchTerm)
             {
                 Owner = Application.Current.MainWindow,
-                NextUncatalogedProvider = NextUnCcliTitleAsync
+                NextUncatalogedProvider = NextUncatalogedTitleAsync
             };
             win.Closed += async (_, _) => { await RefreshAfterDbChangeAsync(); await RefreshSongbooksAsync(); await ReResolveAsync(item); };
             win.Show();
@@ -954,8 +954,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         {
             try
             {
-                var rev = await Sync.GetRemoteRevAsync(plan);   // Ausgangsstand für die Änderungsüberwachung
-                _openPlanRemoteRev = rev;
+                _openPlanRemoteRev = await Sync.GetRemoteRevAsync(plan);   // Ausgangsstand für die Änderungsüberwachung
             }
             catch { /* offline: vorhandenen lokalen Bezugsstand bewahren */ }
         }
@@ -1146,7 +1145,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         var win = new CcliWebWindow(ImportOneCcliFileAsync, term)
         {
             Owner = Application.Current.MainWindow,
-            NextUncatalogedProvider = NextUnCcliTitleAsync
+            NextUncatalogedProvider = NextUncatalogedTitleAsync
         };
         win.Closed += async (_, _) => { Status = "CCLI-Online-Import beendet."; await RefreshAfterDbChangeAsync(); };
         win.Show();
@@ -1288,14 +1287,14 @@ public sealed class LiedmasterViewModel : ViewModelBase
         var win = new CcliWebWindow(ImportOneCcliFileAsync, term ?? "")
         {
             Owner = Application.Current.MainWindow,
-            NextUncatalogedProvider = NextUnCcliTitleAsync
+            NextUncatalogedProvider = NextUncatalogedTitleAsync
         };
         win.Closed += async (_, _) => await RefreshAfterDbChangeAsync();
         win.Show();
     }
 
     /// <summary>Nächstes unveröffentlichtes (ohne CCLI-Nummer) Lied, zyklisch ab dem Anker.</summary>
-    private async Task<string?> NextUnCcliTitleAsync()
+    private async Task<string?> NextUncatalogedTitleAsync()
     {
         var all = (await _repo.GetAllAsync())
             .OrderBy(s => s.SongNumber ?? int.MaxValue).ThenBy(s => s.Title).ToList();
