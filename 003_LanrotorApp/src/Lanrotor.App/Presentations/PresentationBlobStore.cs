@@ -3,7 +3,7 @@ using Lanrotor.Core.Plans;
 
 namespace Lanrotor.App.Presentations;
 
-/// <summary>Дисковый кэш файла презентации: оригинал + PNG слайдов + медиа.</summary>
+/// <summary>Festplatten-Cache einer Präsentationsdatei: Original + Folien-PNGs + Medien.</summary>
 public sealed class PresentationBlobStore : IPresentationBlobStore
 {
     private readonly PresentationStore _store = new();
@@ -40,7 +40,7 @@ public sealed class PresentationBlobStore : IPresentationBlobStore
 
         if (!_store.IsCached(meta.FileHash))
         {
-            // миниатюры через движок (при наличии) + медиа из пакета
+            // Vorschaubilder über die Engine (falls vorhanden) + Medien aus dem Paket
             var thumbDir = _store.ThumbDir(meta.FileHash);
             Directory.CreateDirectory(thumbDir);
             var engine = PresentationEngines.Preferred();

@@ -3,10 +3,10 @@ using Lanrotor.Core.Settings;
 
 namespace Lanrotor.App.Presentations;
 
-/// <summary>Выбор движка показа по настройке (PowerPoint — опция с фоллбэком на штатный LibreOffice).</summary>
+/// <summary>Wahl der Vorführungs-Engine nach der Einstellung (PowerPoint als Option, sonst das mitgelieferte LibreOffice).</summary>
 public static class PresentationEngines
 {
-    /// <summary>Найден ли PowerPoint (для UI).</summary>
+    /// <summary>Ist PowerPoint installiert (für die Oberfläche)?</summary>
     public static bool PowerPointAvailable => PowerPointEngine.IsInstalled;
 
     public static IPresentationEngine Resolve(PresentationEngineKind kind) =>
@@ -14,7 +14,7 @@ public static class PresentationEngines
             ? new PowerPointEngine()
             : new LibreOfficeEngine();
 
-    /// <summary>Движок по текущей настройке приложения; при сбое чтения — LibreOffice.</summary>
+    /// <summary>Engine nach der aktuellen Programmeinstellung; lässt sie sich nicht lesen, LibreOffice.</summary>
     public static IPresentationEngine Preferred()
     {
         try { return Resolve(SettingsStore.CreateDefault().Load().PresentationEngine); }

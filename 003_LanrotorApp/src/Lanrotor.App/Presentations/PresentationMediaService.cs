@@ -2,8 +2,8 @@ using LibVLCSharp.Shared;
 
 namespace Lanrotor.App.Presentations;
 
-/// <summary>Воспроизведение звука презентаций внутри приложения (LibVLCSharp, без внешних программ).
-/// Один общий плеер: при следующем треке предыдущий обрывается; явные Stop/Pause прерывают музыку.</summary>
+/// <summary>Wiedergabe von Präsentationston im Programm (LibVLCSharp, ohne externe Programme).
+/// Ein gemeinsamer Player: der nächste Titel bricht den vorigen ab; Stop/Pause unterbrechen die Musik.</summary>
 public sealed class PresentationMediaService : IDisposable
 {
     private LibVLC? _libvlc;
@@ -19,7 +19,7 @@ public sealed class PresentationMediaService : IDisposable
     public bool CanControl => _player is not null;
     public bool IsUnavailable => _initFailed;
 
-    /// <summary>Плеер (нужен, чтобы привязать видеоэлемент). null — LibVLC недоступен на этом ПК.</summary>
+    /// <summary>Player (zum Anbinden des Videoelements). null = LibVLC ist auf diesem PC nicht verfügbar.</summary>
     public MediaPlayer? EnsurePlayer()
     {
         if (_player is not null) return _player;
@@ -43,7 +43,7 @@ public sealed class PresentationMediaService : IDisposable
         }
     }
 
-    /// <summary>Доступные устройства вывода звука: (идентификатор, описание).</summary>
+    /// <summary>Verfügbare Audio-Ausgabegeräte: (Kennung, Beschreibung).</summary>
     public IReadOnlyList<(string Id, string Description)> AudioDevices()
     {
         try
@@ -57,7 +57,7 @@ public sealed class PresentationMediaService : IDisposable
         catch { return Array.Empty<(string, string)>(); }
     }
 
-    /// <summary>Устройство вывода звука (как в песнях). Пустое — по умолчанию системы.</summary>
+    /// <summary>Audio-Ausgabegerät (wie bei Liedern). Leer = Systemvorgabe.</summary>
     public void SetAudioDevice(string deviceId)
     {
         _audioDeviceId = deviceId;
@@ -89,7 +89,7 @@ public sealed class PresentationMediaService : IDisposable
         if (_player is { CanPause: true }) _player.SetPause(true);
     }
 
-    /// <summary>Снять паузу или запустить с начала, если трек закончился.</summary>
+    /// <summary>Pause aufheben oder von vorn starten, wenn der Titel zu Ende ist.</summary>
     public void Resume()
     {
         if (_player is null) return;
@@ -97,7 +97,7 @@ public sealed class PresentationMediaService : IDisposable
         if (!_player.IsPlaying) _player.Play();
     }
 
-    /// <summary>Пауза ↔ воспроизведение.</summary>
+    /// <summary>Pause ↔ Wiedergabe.</summary>
     public void TogglePlay()
     {
         if (_player is null) return;
@@ -109,7 +109,7 @@ public sealed class PresentationMediaService : IDisposable
         try { _player?.Stop(); } catch { }
     }
 
-    /// <summary>Играть с начала.</summary>
+    /// <summary>Von vorn abspielen.</summary>
     public void Restart()
     {
         if (_player is null) return;
@@ -123,7 +123,7 @@ public sealed class PresentationMediaService : IDisposable
         app.Dispatcher.BeginInvoke(new Action(() => StateChanged?.Invoke(this, EventArgs.Empty)));
     }
 
-    /// <summary>Останавливает звук и освобождает плеер и LibVLC.</summary>
+    /// <summary>Stoppt den Ton und gibt Player und LibVLC frei.</summary>
     public void Dispose()
     {
         try { _player?.Stop(); } catch { }
