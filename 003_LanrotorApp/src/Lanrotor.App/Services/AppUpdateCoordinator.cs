@@ -34,8 +34,7 @@ public sealed class AppUpdateCoordinator
     catch { return; }
 
     settings.LastUpdateCheckUtc = DateTimeOffset.UtcNow;
-    var deferred = IsDeferred(settings, manifest.Version);
-    if (deferred)
+    if (IsDeferred(settings, manifest.Version))
     {
       TrySave(settings);
       return;

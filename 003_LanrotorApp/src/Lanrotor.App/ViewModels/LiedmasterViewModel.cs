@@ -466,8 +466,7 @@ public sealed class LiedmasterViewModel : ViewModelBase
         CloudStatus = "☁ Prüfe: " + song.Title;
         try
         {
-            var msg = await Sync.SyncSongAsync(song);
-            Status = msg;
+            Status = await Sync.SyncSongAsync(song);
             await RefreshAfterDbChangeAsync();
         }
         catch (Exception ex) { Status = "Abgleich fehlgeschlagen: " + FriendlyError(ex); }

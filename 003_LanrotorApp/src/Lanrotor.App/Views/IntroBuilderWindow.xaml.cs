@@ -103,8 +103,7 @@ public partial class IntroBuilderWindow : Window
                 OverwritePrompt = true,
             };
 
-            var result = dlg.ShowDialog(this) == true;
-            if (result)
+            if (dlg.ShowDialog(this) == true)
             {
                 e.ResultFilePath = dlg.FileName;
                 StatusText.Text = "Exportiert: " + dlg.FileName;
