@@ -21,7 +21,7 @@ public class CcliMatcherTests
         var result = new CcliMatcher().Match(db, new (Song?, string?)[]
         {
             (Source("Way Maker", "7115744", copyright: "© Integrity"), "way.txt"),
-            (Source("Amazing grace!", "22025", author: "Newton"), "grace.txt"),
+            (Source("Amazing\u00A0grace!", "22025", author: "Newton"), "grace.txt"),   // geschütztes Leerzeichen
             (Source("Doppelt", "1111"), "doppelt.txt"),
             (Source("Dein Wort ist gut", "2222"), "wort.txt"),
             (Source("Ganz unbekannt", "3333"), "fremd.txt"),

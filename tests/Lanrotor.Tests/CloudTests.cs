@@ -24,6 +24,17 @@ public sealed class StandIn : IAsyncDisposable
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }
 
+/// <summary>Der Server verweigert DELETE-Anfragen, solange Deny gesetzt ist.</summary>
+public sealed class DeleteGate() : DelegatingHandler(new HttpClientHandler())
+{
+    public bool Deny { get; set; }
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+        Deny && request.Method == HttpMethod.Delete
+            ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden))
+            : base.SendAsync(request, ct);
+}
+
 /// <summary>Eine Installation, verbunden wie in App.OnStartup.</summary>
 public sealed class Device : IDisposable
 {
@@ -36,13 +47,13 @@ public sealed class Device : IDisposable
     public PlanRepository Plans { get; }
     public CloudSyncService Sync { get; }
 
-    public Device(string cloudUrl)
+    public Device(string cloudUrl, HttpMessageHandler? handler = null)
     {
         FirebaseStorageClient storage;
         lock (EnvLock)   // die Clients lesen LANROTOR_CLOUD_URL beim Anlegen
         {
             Environment.SetEnvironmentVariable("LANROTOR_CLOUD_URL", cloudUrl);
-            Firebase = new FirebaseRestClient();
+            Firebase = new FirebaseRestClient(handler is null ? null : new HttpClient(handler));
             storage = new FirebaseStorageClient();
             Environment.SetEnvironmentVariable("LANROTOR_CLOUD_URL", null);
         }
@@ -68,9 +79,9 @@ public sealed class Device : IDisposable
 /// <summary>Job 15 (Online-Datenbank verbinden), Job 16 (Lieder abgleichen), Job 17 (Pläne teilen).</summary>
 public class CloudTests
 {
-    private static async Task<(Device a, Device b)> ConnectedPairAsync(StandIn server)
+    private static async Task<(Device a, Device b)> ConnectedPairAsync(StandIn server, DeleteGate? gate = null)
     {
-        var a = new Device(server.Url);
+        var a = new Device(server.Url, gate);
         var b = new Device(server.Url);
         Assert.True((await a.Conn.CreateOrReconnectAsync("pastor@example.org", "Gemeinde", "1.0")).Ok);
         Assert.True((await b.Conn.ConnectAsync(a.Conn.Current!.DbId, a.Conn.Current.Password)).Ok);
@@ -127,6 +138,9 @@ public class CloudTests
 
         Assert.Equal(2, (await a.Sync.UploadAllAsync()).Uploaded);
         Assert.Equal(2, (await b.Sync.SyncAllAsync()).Downloaded);
+        using (var http = new HttpClient())   // Löschvermerk eines anderen Rechners
+            await http.PutAsync($"{server.Url}/lanrotor/{a.Conn.Current!.DbId}/songindex/alt.json", new StringContent("""{"Deleted":true}"""));
+        Assert.Equal(2, await b.Sync.CountCloudSongsAsync());
         Assert.Equal("Way maker", (await b.SongAsync("Way Maker")).Blocks[0].Lines[0].Text);
 
         var onA = await a.SongAsync("Way Maker");
@@ -167,7 +181,8 @@ public class CloudTests
     public async Task Plans_PublishPullConflictCopyAndRemoval()
     {
         await using var server = await StandIn.StartAsync();
-        var (a, b) = await ConnectedPairAsync(server);
+        var gate = new DeleteGate();
+        var (a, b) = await ConnectedPairAsync(server, gate);
         using var _a = a; using var _b = b;
         var song = await a.Songs.AddAsync(Songs.Make("Way Maker", "7115744", verses: [["Way maker"]]));
         await a.Sync.UploadAllAsync();
@@ -211,6 +226,10 @@ public class CloudTests
         Assert.NotEqual(plan.CloudKey, copy!.CloudKey);
 
         Assert.StartsWith("Nur der Eigentümer", await b.Sync.UnpublishPlanAsync(pulled));
+        gate.Deny = true;
+        Assert.StartsWith("Online-Löschung fehlgeschlagen", await a.Sync.UnpublishPlanAsync(plan));
+        Assert.True(plan.IsShared);
+        gate.Deny = false;
         Assert.StartsWith("Freigabe zurückgenommen", await a.Sync.UnpublishPlanAsync(plan));
         await a.Sync.SyncAllAsync();
         Assert.Contains(await a.Plans.GetAllAsync(), p => p.Id == plan.Id);       // der lokale Plan bleibt erhalten

@@ -94,7 +94,7 @@ public class ImportTests
             """, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         File.WriteAllText(dir.File("b-ansi.sng"), "#Title=Bäume\n#Comments=kein base64!\n---\nGrüne Bäume\n", Encoding.GetEncoding(1252));
-        File.WriteAllText(dir.File("c-umbruch.sng"), "#Songbook=Gemeindelieder\n---\nStrophe 1\neins\nzwei\n--\ndrei\n---\nRefrain\nkehrt wieder\n---\nVamp:\nnoch einmal\n");
+        File.WriteAllText(dir.File("c-umbruch.sng"), "#Songbook=Gemeindelieder\n---\nStrophe 1\neins\nzwei\n--\ndrei\n---\nRefrain\nkehrt wieder\n---\nVamp:\nnoch einmal\n---\nStrophe 2\n");
         File.WriteAllText(dir.File("d-kaputt.sng"), "#Title=Kaputt\n");
     }
 
@@ -124,7 +124,8 @@ public class ImportTests
         Assert.Contains(first.Items, i => i.Warnings.Any(w => w.Kind == WarningKind.EncodingFallback));
         var umbruch = all.Single(s => s.Title == "c-umbruch");
         Assert.Equal(["eins", "zwei", "drei"], umbruch.Blocks[0].Lines.Select(l => l.Text));
-        Assert.Equal([BlockType.Verse, BlockType.Chorus, BlockType.Unknown], umbruch.Blocks.Select(b => b.Type));
+        Assert.Equal([BlockType.Verse, BlockType.Chorus, BlockType.Unknown, BlockType.Verse], umbruch.Blocks.Select(b => b.Type));
+        Assert.Equal("Strophe 2", umbruch.Blocks[3].Label);   // erkannter Marker als einzige Zeile
         Assert.Contains(first.Items, i => i.Warnings.Any(w => w.Kind == WarningKind.TitleFromFilename));
         Assert.Contains(first.Items, i => i.Warnings.Any(w => w.Kind == WarningKind.UnknownBlockMarker));
 

@@ -19,7 +19,8 @@ public class PresentationTests
         // Reihenfolge laut presentation.xml: erst slide2, dann slide1.
         Add("ppt/presentation.xml", $"""<p:presentation xmlns:p="p" xmlns:r="{Rel}"><p:sldIdLst><p:sldId id="256" r:id="rId2"/><p:sldId id="257" r:id="rId1"/></p:sldIdLst></p:presentation>""");
         Add("ppt/_rels/presentation.xml.rels", """<Relationships><Relationship Id="rId1" Target="slides/slide1.xml"/><Relationship Id="rId2" Target="slides/slide2.xml"/></Relationships>""");
-        Add("ppt/slides/slide2.xml", """<p:sld xmlns:p="p"><p:transition><p:fade/></p:transition><p:timing><p:cond evt="onClick"/></p:timing></p:sld>""");
+        Add("ppt/slides/slide2.xml", """<p:sld xmlns:p="p"><p:transition><p:fade/></p:transition><p:timing><p:cond evt="onClick"/><p:cond delay="indefinite"/></p:timing></p:sld>""");
+        Add("ppt/slides/_rels/slide2.xml.rels", """<Relationships><Relationship Id="rId1" Type="http://schemas.microsoft.com/office/2007/relationships/media" Target="../media/media2.mp3"/></Relationships>""");
         Add("ppt/slides/slide1.xml", """<p:sld xmlns:p="p"><p:timing><p:cTn repeatCount="indefinite"/></p:timing></p:sld>""");
         Add("ppt/slides/_rels/slide1.xml.rels", """<Relationships><Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/video" Target="../media/media1.mp4"/></Relationships>""");
         Add("ppt/media/media1.mp4", "video-bytes");
@@ -35,7 +36,7 @@ public class PresentationTests
         var media = PptMediaExtractor.Extract(dir.File("show.pptx"), dir.File("media"));
 
         Assert.Equal(2, analysis.SlideCount);
-        Assert.Equal([(1, false, 1, "fade"), (2, true, 0, null)], analysis.Slides.Select(s => (s.Index, s.HasVideo, s.ClickSteps, s.Transition)));
+        Assert.Equal([(1, false, 2, "fade"), (2, true, 0, null)], analysis.Slides.Select(s => (s.Index, s.HasVideo, s.ClickSteps, s.Transition)));
         Assert.True(analysis.HasVideos && analysis.HasClickBuilds);
         var video = Assert.Single(media);
         Assert.Equal((1, "media1.mp4", PptMediaKind.Video, true), (video.SlideIndex, video.File, video.Kind, video.Loop));

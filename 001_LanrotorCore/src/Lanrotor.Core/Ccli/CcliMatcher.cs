@@ -99,6 +99,6 @@ public sealed class CcliMatcher
     {
         if (string.IsNullOrWhiteSpace(s)) return string.Empty;
         var chars = s.ToLowerInvariant().Where(c => char.IsLetterOrDigit(c) || char.IsWhiteSpace(c)).ToArray();
-        return string.Join(' ', new string(chars).Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        return string.Join(' ', new string(chars).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
     }
 }

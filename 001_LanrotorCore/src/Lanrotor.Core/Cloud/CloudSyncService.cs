@@ -124,7 +124,7 @@ public sealed class CloudSyncService
     public async Task<int> CountCloudSongsAsync(CancellationToken ct = default)
     {
         if (!IsConnected) return 0;
-        try { return (await _client.GetAllSongMetaAsync(_conn.Current!.DbId, ct)).Count; }
+        try { return (await _client.GetAllSongMetaAsync(_conn.Current!.DbId, ct)).Values.Count(m => !m.Deleted); }
         catch { return 0; }
     }
 
@@ -739,7 +739,8 @@ public sealed class CloudSyncService
         if (!string.IsNullOrWhiteSpace(plan.CloudKey))
         {
             string key = FirebaseRestClient.SafeKey(plan.CloudKey);
-            try { await _client.DeletePlanAsync(_conn.Current!.DbId, key, ct); } catch { }
+            try { await _client.DeletePlanAsync(_conn.Current!.DbId, key, ct); }
+            catch (Exception ex) { return "Online-Löschung fehlgeschlagen: " + ex.Message; }
             _state.Plans.Remove(key);
             _state.Save();
         }

@@ -110,20 +110,21 @@ public static class PptxInspector
     {
         var timing = doc?.Descendants().FirstOrDefault(e => e.Name.LocalName == "timing");
         if (timing == null) return 0;
-        return timing.Descendants().Count(e => e.Name.LocalName == "cond" && e.Attribute("evt")?.Value == "onClick");
+        return timing.Descendants().Count(e => e.Name.LocalName == "cond"
+            && (e.Attribute("evt")?.Value == "onClick" || (e.Attribute("delay")?.Value == "indefinite" && e.Attribute("evt") == null)));
     }
 
     static bool SlideHasVideo(ZipArchive zip, string slidePath, XDocument? doc)
     {
-        // A video/media relationship or a video file target counts; otherwise a <p:video> or
-        // <a:videoFile> element in the slide itself.
+        // A video relationship, a media relationship not aimed at an audio file, or a video file target
+        // counts; otherwise a <p:video> or <a:videoFile> element in the slide itself.
         var relsDoc = LoadXml(zip, SlideRelsPath(slidePath));
         if (relsDoc?.Root != null)
             foreach (var rel in relsDoc.Root.Elements().Where(e => e.Name.LocalName == "Relationship"))
             {
                 string type = (rel.Attribute("Type")?.Value ?? "").ToLowerInvariant();
                 string target = (rel.Attribute("Target")?.Value ?? "").ToLowerInvariant();
-                if (type.Contains("video") || type.Contains("media"))
+                if (type.Contains("video") || (type.Contains("media") && !AudioExt.Any(x => target.EndsWith(x, StringComparison.OrdinalIgnoreCase))))
                     return true;
                 if (VideoExt.Any(x => target.EndsWith(x, StringComparison.OrdinalIgnoreCase)))
                     return true;

@@ -97,7 +97,7 @@ public sealed class SngParser
         var block = new SongBlock { Order = order, Type = r.Type, Number = r.Number, Label = r.Label, RawText = string.Join("\n", raw) };
         if (r.DropFirstLine) content.RemoveAt(0);
         else if (r.RewrittenFirstLine != null) content[0] = r.RewrittenFirstLine;
-        else if (MarkerLike.IsMatch(first))
+        else if (MarkerLike.IsMatch(first) && !BlockClassifier.Classify(first, true).DropFirstLine)   // ein erkannter Marker als einzige Zeile bleibt Text
         {
             warnings.Add(new ImportWarning(WarningKind.UnknownBlockMarker, $"Unbekannter Blockmarker „{first}“."));
             block.Type = BlockType.Unknown;
