@@ -137,7 +137,7 @@ public partial class PlanManagerWindow : Window
             await ReloadAsync();
         }
         catch (Exception ex) { Show("Freigabe fehlgeschlagen: " + ex.Message, error: true); }
-        finally { PublishButton.IsEnabled = true; }
+        finally { PublishButton.IsEnabled = _sync?.IsConnected == true; }   // wie ReloadAsync
     }
 
     private async Task UnpublishAsync()

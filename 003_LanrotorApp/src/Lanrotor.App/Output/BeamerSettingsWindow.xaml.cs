@@ -83,20 +83,23 @@ public partial class BeamerSettingsWindow : Window
         var d = DisplayProfile.Defaults();
         switch (which)
         {
-            case "Template": _profile.Template = d.Template; break;
+            // Only this row's controls are reset; other edits not yet applied stay.
+            case "Template": _profile.Template = d.Template; TemplateCombo.SelectedIndex = Array.FindIndex(Templates, t => t.Value == d.Template); break;
             case "Height": _profile.ContentHeight = d.ContentHeight; HeightSlider.Value = d.ContentHeight; break;
-            case "VPos": _profile.VerticalPositionPercent = d.VerticalPositionPercent; break;
-            case "Background": _profile.BackgroundMode = d.BackgroundMode; _profile.BackgroundColor = d.BackgroundColor; _profile.BackgroundImagePath = d.BackgroundImagePath; break;
-            case "Transition": _profile.TextTransition = d.TextTransition; _profile.TransitionMs = d.TransitionMs; break;
-            case "BadgeSize": _profile.BadgeSize = d.BadgeSize; break;
-            case "BadgeMargin": _profile.BadgeMargin = d.BadgeMargin; break;
-            case "BadgeHPos": _profile.BadgeHorizontalPercent = d.BadgeHorizontalPercent; break;
-            case "TitleMax": _profile.TitleFontMax = d.TitleFontMax; break;
-            case "TitleMin": _profile.TitleFontMin = d.TitleFontMin; break;
-            case "TextMax": _profile.FontMax = d.FontMax; break;
-            case "TextMin": _profile.FontMin = d.FontMin; break;
+            case "VPos": _profile.VerticalPositionPercent = d.VerticalPositionPercent; VPosSlider.Value = d.VerticalPositionPercent; break;
+            case "Background": _profile.BackgroundMode = d.BackgroundMode; _profile.BackgroundColor = d.BackgroundColor; _profile.BackgroundImagePath = d.BackgroundImagePath;
+                BgColorBox.Text = d.BackgroundColor; BgColorRadio.IsChecked = d.BackgroundMode == BackgroundMode.Color;
+                BgImageRadio.IsChecked = d.BackgroundMode == BackgroundMode.Image; BgBlackRadio.IsChecked = d.BackgroundMode == BackgroundMode.Black; break;
+            case "Transition": _profile.TextTransition = d.TextTransition; _profile.TransitionMs = d.TransitionMs;
+                TransitionCombo.SelectedIndex = Array.FindIndex(Transitions, t => t.Value == d.TextTransition); DurationSlider.Value = d.TransitionMs; break;
+            case "BadgeSize": _profile.BadgeSize = d.BadgeSize; BadgeSizeSlider.Value = d.BadgeSize; break;
+            case "BadgeMargin": _profile.BadgeMargin = d.BadgeMargin; BadgeMarginSlider.Value = d.BadgeMargin; break;
+            case "BadgeHPos": _profile.BadgeHorizontalPercent = d.BadgeHorizontalPercent; BadgeHPosSlider.Value = d.BadgeHorizontalPercent; break;
+            case "TitleMax": _profile.TitleFontMax = d.TitleFontMax; TitleMaxSlider.Value = d.TitleFontMax; break;
+            case "TitleMin": _profile.TitleFontMin = d.TitleFontMin; TitleMinSlider.Value = d.TitleFontMin; break;
+            case "TextMax": _profile.FontMax = d.FontMax; TextMaxSlider.Value = d.FontMax; break;
+            case "TextMin": _profile.FontMin = d.FontMin; TextMinSlider.Value = d.FontMin; break;
         }
-        RefreshControlsFromProfile();
         UpdateHeightLabel();
         UpdateBadgePreview();
     }
@@ -330,9 +333,11 @@ public partial class BeamerSettingsWindow : Window
             };
             box.MouseLeftButtonUp += (_, _) =>
             {
+                double height = HeightSlider.Value;   // keep a height chosen but not yet applied
                 _selectedId = m.Id;
                 DrawMonitors();
                 UpdateSelectionInfo();
+                HeightSlider.Value = Math.Min(height, m.Height);
             };
 
             Canvas.SetLeft(box, x);

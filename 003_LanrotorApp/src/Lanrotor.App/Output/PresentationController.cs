@@ -138,7 +138,7 @@ public sealed class PresentationController
             {
                 BackgroundMode.Black => Brushes.Black,
                 BackgroundMode.Image when !string.IsNullOrWhiteSpace(p.BackgroundImagePath) =>
-                    new ImageBrush(new BitmapImage(new Uri(p.BackgroundImagePath))) { Stretch = Stretch.UniformToFill },
+                    new ImageBrush(BitmapFrame.Create(new Uri(p.BackgroundImagePath), BitmapCreateOptions.None, BitmapCacheOption.OnLoad)) { Stretch = Stretch.UniformToFill },
                 _ => (Brush)new BrushConverter().ConvertFromString(p.BackgroundColor)!,
             };
         }

@@ -253,7 +253,7 @@ public sealed class SlideSurface : Border
         {
             try
             {
-                _photo.Source = new BitmapImage(new Uri(p.BackgroundImagePath!));
+                _photo.Source = BitmapFrame.Create(new Uri(p.BackgroundImagePath!), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);   // load fully, do not lock the file
                 _photo.Visibility = Visibility.Visible;
                 _photoDim.Visibility = Visibility.Visible;
             }

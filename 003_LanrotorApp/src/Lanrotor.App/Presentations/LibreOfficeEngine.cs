@@ -138,6 +138,7 @@ public sealed class LibreOfficeEngine : IPresentationEngine
     catch (OperationCanceledException)
     {
       try { if (!proc.HasExited) proc.Kill(true); } catch { /* bereits beendet */ }
+      ct.ThrowIfCancellationRequested();   // vom Aufrufer abgebrochen, keine Zeitüberschreitung
       throw new TimeoutException("LibreOffice hat zu lange gebraucht und wurde abgebrochen.");
     }
   }

@@ -19,6 +19,7 @@ public sealed class LibreOfficeSession : IPresentationSession
     private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
     private readonly Process _process;
+    private readonly object _endLock = new();
     private bool _ended;
 
     public LibreOfficeSession(Process process)
@@ -98,8 +99,7 @@ public sealed class LibreOfficeSession : IPresentationSession
 
     private void OnEnded()
     {
-        if (_ended) return;
-        _ended = true;
+        lock (_endLock) { if (_ended) return; _ended = true; }   // Stop und Exited können gleichzeitig kommen
         Ended?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -62,10 +62,22 @@ public sealed class PowerPointEngine : IPresentationEngine
             ?? throw new InvalidOperationException("PowerPoint ist nicht installiert.");
 
         dynamic app = Activator.CreateInstance(pptType)!;
-        app.Visible = MsoTrue;
-        dynamic pres = app.Presentations.Open(presentationPath, MsoFalse, MsoFalse, MsoTrue);
-        dynamic settings = pres.SlideShowSettings;
-        dynamic window = settings.Run();
+        dynamic? pres = null, window;
+        try
+        {
+            app.Visible = MsoTrue;
+            pres = app.Presentations.Open(presentationPath, MsoFalse, MsoFalse, MsoTrue);
+            dynamic settings = pres.SlideShowSettings;
+            window = settings.Run();
+        }
+        catch
+        {
+            // Öffnen oder Start gescheitert: PowerPoint freigeben, sonst bleibt ein Hintergrundprozess stehen.
+            try { pres?.Close(); } catch { }
+            try { app.Quit(); } catch { }
+            Release(pres); Release(app);
+            throw;
+        }
 
         var session = new PowerPointSession(app, pres, window);
 

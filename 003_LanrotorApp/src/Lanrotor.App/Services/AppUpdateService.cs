@@ -97,6 +97,7 @@ public sealed class AppUpdateService : IAppUpdateService, IDisposable
       await output.FlushAsync(cancellationToken).ConfigureAwait(false);
       if (manifest.SizeBytes > 0 && transferred != manifest.SizeBytes)
       {
+        await output.DisposeAsync().ConfigureAwait(false);   // erst schließen, sonst lässt sich die Datei nicht löschen
         TryDelete(tempPath);
         throw new InvalidDataException("Die Größe der heruntergeladenen Datei ist nicht korrekt.");
       }

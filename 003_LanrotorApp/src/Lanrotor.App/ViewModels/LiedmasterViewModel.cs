@@ -871,7 +871,9 @@ public sealed class LiedmasterViewModel : ViewModelBase
         }
 
         IsBusy = true; ProgressIndeterminate = true; ProgressText = "Ablaufplan wird gespeichert …";
-        var saved = await Task.Run(() => _plans.SaveAsync(plan));
+        ServicePlan saved;
+        try { saved = await Task.Run(() => _plans.SaveAsync(plan)); }
+        catch (Exception ex) { IsBusy = false; Status = "Fehler beim Speichern: " + ex.Message; return; }
         IsBusy = false;
         _currentPlanId = saved.Id;
         _currentPlanIsShared = saved.IsShared;
@@ -1581,7 +1583,9 @@ public sealed class LiedmasterViewModel : ViewModelBase
     private async Task RunSearchAsync()
     {
         if (IsBusy) return;
-        var results = await _repo.SearchAsync(SearchText, 10000);
+        string text = SearchText;
+        var results = await _repo.SearchAsync(text, 10000);
+        if (text != SearchText) return;   // inzwischen weitergetippt: die neuere Suche füllt die Liste
         _allResults.Clear();
         _allResults.AddRange(results);
         ApplyFilter();

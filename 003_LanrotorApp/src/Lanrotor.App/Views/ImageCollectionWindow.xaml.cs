@@ -93,7 +93,12 @@ public partial class ImageCollectionWindow : Window
 
         foreach (var file in dlg.FileNames)
         {
-            try { _rows.Add(new ImageRow(PlanImageCodec.FromFile(file))); }
+            try
+            {
+                var row = new ImageRow(PlanImageCodec.FromFile(file));
+                row.PropertyChanged += (_, _) => UpdateHint();   // copyright typed in -> refresh the hint
+                _rows.Add(row);
+            }
             catch { /* skip files that can't be embedded */ }
         }
 
