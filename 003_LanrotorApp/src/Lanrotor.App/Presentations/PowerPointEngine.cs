@@ -73,9 +73,7 @@ public sealed class PowerPointEngine : IPresentationEngine
         catch
         {
             // Öffnen oder Start gescheitert: PowerPoint freigeben, sonst bleibt ein Hintergrundprozess stehen.
-            try { pres?.Close(); } catch { }
-            try { app.Quit(); } catch { }
-            Release(pres); Release(app);
+            new PowerPointSession(app, pres, null).Dispose();
             throw;
         }
 
